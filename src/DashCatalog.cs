@@ -36,3 +36,5 @@ internal static class DashCatalog
         [463497101] = "Ward of the Damned"
     };
 }
+
+internal enum DashType { Single, Double, Triple }

@@ -1,0 +1,1 @@
+namespace Unity.Entities { public struct Entity { } }
