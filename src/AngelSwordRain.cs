@@ -146,8 +146,8 @@ internal sealed class AngelSwordRain(ManualLogSource log)
                 !manager.TryGetComponentData<Health>(player.Entity, out var health) ||
                 health.IsDead || health.Value <= 0) continue;
             var flags = StatChangeEvent.CreateDefaultStatChangeFlags() |
-                        StatChangeFlag.CanKill | StatChangeFlag.DontSendMessages |
-                        StatChangeFlag.DontForceAiAggro;
+                        (int)(StatChangeFlag.CanKill | StatChangeFlag.DontSendMessages |
+                        StatChangeFlag.DontForceAiAggro);
             // Loses 8% of max health, e.g. 80 of 1000, and this can kill.
             StatChangeEvent.CreateStatChangeEvent(manager, (StatType)StatChangeEvent.DefaultStatType, player.Entity,
                 -DamageFraction * health.MaxHealth.Value, flags, (StatChangeReason)StatChangeReason.Max, boss);

@@ -39,7 +39,7 @@ internal sealed class DashExplosion(ManualLogSource log, int damagePercent, Dome
         var now = ReadTime(world) + 0.1;
         var marker = CreateDomeMarker(world, center, _settings, now);
 
-        if (marker is Entity.Null)
+        if (marker == Entity.Null)
             return false;
 
         _active.Add(new(wolf, dash, marker, center, _settings, now));
@@ -114,7 +114,7 @@ internal sealed class DashExplosion(ManualLogSource log, int damagePercent, Dome
             var mapper = world.GetExistingSystemManaged<ServerScriptMapper>();
             if (mapper is null) return Entity.Null;
             var sequence = mapper.GetServerGameManager()._NetworkedSequence;
-            if (sequence is Entity.Null || !manager.Exists(sequence)) return Entity.Null;
+            if (sequence == Entity.Null || !manager.Exists(sequence)) return Entity.Null;
             marker = manager.Instantiate(sequence);
 
             var data = manager.GetComponentData<SpawnSequenceForEntity>(marker);
@@ -138,7 +138,7 @@ internal sealed class DashExplosion(ManualLogSource log, int damagePercent, Dome
         {
             // A marker instantiated before the failure is destroyed; the caller gets Entity.Null
             // and tracks nothing.
-            if (marker is not Entity.Null && manager.Exists(marker))
+            if (marker != Entity.Null && manager.Exists(marker))
                 DestroyUtility.CreateDestroyEvent(manager, marker, DestroyReason.Default, DestroyDebugReason.None);
             _log.LogWarning($"Falha ao publicar o domo: {exception.Message}");
             return Entity.Null;
@@ -173,7 +173,7 @@ internal sealed class DashExplosion(ManualLogSource log, int damagePercent, Dome
 
                     // Only living players with an existing, connected user take damage or count as
                     // victims.
-                    if (health.IsDead || health.Value <= 0f || user is Entity.Null || !manager.Exists(user) || !manager.TryGetComponentData<User>(user, out var data) || !data.IsConnected)
+                    if (health.IsDead || health.Value <= 0f || user == Entity.Null || !manager.Exists(user) || !manager.TryGetComponentData<User>(user, out var data) || !data.IsConnected)
                         continue;
 
                     // Float division keeps fractional shares: MaxHealth 1000 at 15 percent gives a

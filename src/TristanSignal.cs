@@ -208,3 +208,12 @@ internal static class TristanSignal
             DestroyUtility.CreateDestroyEvent(manager, entity, DestroyReason.Default, DestroyDebugReason.None);
     }
 }
+
+/// <summary>
+/// The warning a per-user Tristan marker or chat notice carries: stand still (Guard) or hunted (Mark).
+/// </summary>
+internal enum TristanNotice
+{
+    Guard,
+    Mark,
+}
