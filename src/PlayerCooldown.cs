@@ -204,7 +204,7 @@ internal sealed class PlayerCooldown(
                 continue;
             }
 
-            AbilityHelpers.TryGetButtonInputActionFromGroupSlotIndex(group.SlotIndex, ref action);
+            AbilityHelpers.TryGetButtonInputActionFromGroupSlotIndex(group.SlotIndex, out action);
             bool deathKnight = group.GroupId == DeathKnightGroup ||
                 buffer.BaseAbilityGroupOnSlot == DeathKnightGroup;
             foreach (AbilityStateBuffer ability in manager.GetBuffer<AbilityStateBuffer>(state, true))

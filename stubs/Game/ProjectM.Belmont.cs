@@ -79,4 +79,16 @@ namespace ProjectM
     public partial struct AbilityPreCastFinishedEvent : IComponentData { public Entity Character, AbilityGroup, Ability; }
     public partial struct AbilityGroupState : IComponentData { public int SlotIndex; }
     public partial struct EntityInput { public float3 AimPositionPlane, AimDirection; }
+    // The ability the bar is casting right now.
+    public partial struct AbilityBar_Shared { public NetworkedEntity CastAbility; }
+
+    public partial struct PrefabLookupMap
+    {
+        // The prefab's asset name from the prefab table.
+        public bool TryGetName(PrefabGUID guid, out string name)
+        {
+            name = AssetDataLookup != null && AssetDataLookup.TryGetValue(guid, out PrefabAssetData data) ? data.AssetName.ToString() : null;
+            return !string.IsNullOrEmpty(name);
+        }
+    }
 }

@@ -35,7 +35,7 @@ namespace ProjectM
     public partial struct Dead : IComponentData { }
     public partial struct CastleHeart : IComponentData { }
     public partial struct VBloodUnit : IComponentData { }
-    public partial struct AlertBuffer : IBufferElementData { public Entity Entity; }
+    public partial struct AlertBuffer : IBufferElementData { }
 
     public partial struct ModifiableInt
     {
@@ -46,16 +46,10 @@ namespace ProjectM
 
     public partial struct UnitLevel : IComponentData { public ModifiableInt Level; }
 
-    public enum UnitStatType { MaxHealth }
-    public enum ModificationType { Add }
+    public enum UnitStatType { MaxHealth, PhysicalPower, SpellPower }
+    public enum ModificationType { Add, AddToBase }
 
-    public partial struct ModificationId : IEquatable<ModificationId>
-    {
-        public int Id;
-        public bool Equals(ModificationId other) => Id == other.Id;
-        public override bool Equals(object obj) => obj is ModificationId other && Equals(other);
-        public override int GetHashCode() => Id;
-    }
+    public partial struct ModificationId { public int Id; }
 
     // Hands out modification ids, each new in the process.
     public partial struct ModificationIDs

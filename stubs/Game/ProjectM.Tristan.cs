@@ -146,7 +146,7 @@ namespace ProjectM.Network
     public partial struct OnlySyncToUsersTag : IComponentData { }
     public partial struct SyncToUserBuffer : IBufferElementData { public Entity UserEntity; }
 
-    public enum ServerChatMessageType { System }
+    public enum ServerChatMessageType { System, Local }
 
     public partial struct ChatMessageServerEvent : IComponentData
     {
