@@ -16,6 +16,8 @@ namespace BepInEx.Logging
 
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
+        // A constant interpolated string (JadeEncounter) would be ambiguous between the two forms above.
+        public void LogWarning(string data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
         public void LogInfo(BepInExLogInterpolatedStringHandler logHandler) => Write("Info", logHandler.ToStringAndClear());
         public void LogWarning(BepInExLogInterpolatedStringHandler logHandler) => Write("Warning", logHandler.ToStringAndClear());
