@@ -504,7 +504,8 @@ internal sealed class BelmontEncounter
             float3 point = TileCenter(cell);
             // Escapes must be at least 1.5 units from the victim and, below, no more than 11 units
             // away. Nearest candidates come first.
-            if (math.distancesq(point.xz, victim.position.xz) >= 1.5f * 1.5f) escapes.Add(point);
+            // The victim's own block is left out: standing on an escape block breaks the chain.
+            if (!cell.Equals(Block(victim.position)) && math.distancesq(point.xz, victim.position.xz) >= 1.5f * 1.5f) escapes.Add(point);
         }
         escapes.Sort((left, right) => math.distancesq(left.xz, victim.position.xz).CompareTo(math.distancesq(right.xz, victim.position.xz)));
         float3? safest = null;

@@ -641,18 +641,18 @@ namespace WolfDashMechanic
 
         private LineRenderer CreateLine(GameObject root, bool worldSpace, int points, float width, Color color)
         {
-            // One material is shared by every line. It is created lazily and destroyed in Clear.
-            if (material == null)
-            {
-                Shader shader = Shader.Find("Sprites/Default");
-                if (shader == null)
-                    shader = Shader.Find("Universal Render Pipeline/Unlit");
-                if (shader == null)
-                    throw new InvalidOperationException("Shader da linha de mira indisponível.");
-                material = new Material(shader);
-            }
             try
             {
+                // One material is shared by every line. It is created lazily and destroyed in Clear.
+                if (material == null)
+                {
+                    Shader shader = Shader.Find("Sprites/Default");
+                    if (shader == null)
+                        shader = Shader.Find("Universal Render Pipeline/Unlit");
+                    if (shader == null)
+                        throw new InvalidOperationException("Shader da linha de mira indisponível.");
+                    material = new Material(shader);
+                }
                 LineRenderer line = root.AddComponent<LineRenderer>();
                 line.sharedMaterial = material;
                 line.useWorldSpace = worldSpace;

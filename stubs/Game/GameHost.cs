@@ -420,7 +420,7 @@ namespace GameHost
         // One frame: network in, the world's systems, the engine's Update/OnGUI, network out.
         public void Frame(float seconds = 0.05f)
         {
-            if (Server != null) Sync();
+            if (Source != null) Sync();
             BindUi();
             World.Update(seconds);
             EngineHost.Frame(seconds);
@@ -445,11 +445,24 @@ namespace GameHost
             ChatLine?.Invoke(line);
         }
 
+        // A sequence marker arrives from a server that is not in this process: the networked sequence (651179295) with
+        // the marker's data; its Target names an entity of this world.
+        public Entity Receive(SpawnSequenceForEntity sequence, float3 at, quaternion rotation, float lifetime)
+        {
+            var manager = World.EntityManager;
+            var marker = manager.Instantiate(PrefabCollectionSystem.GetPrefabLookupMap(World).GuidToEntityMap[new PrefabGUID(651179295)]);
+            manager.SetComponentData(marker, sequence);
+            manager.SetComponentData(marker, new Translation { Value = at });
+            manager.SetComponentData(marker, new Rotation { Value = rotation });
+            manager.SetComponentData(marker, new LifeTime { Duration = lifetime, EndAction = LifeTimeEndAction.Destroy });
+            return marker;
+        }
+
         // The server's sequence markers are replicated once; the local player's user, character and what they name, every
         // frame; a copy of a destroyed entity goes away.
         void Sync()
         {
-            var server = Server.EntityManager;
+            var server = Source.EntityManager;
             foreach (var (source, copy) in mirrors.ToList())
                 if (!server.Exists(source))
                 {
@@ -464,12 +477,18 @@ namespace GameHost
         }
 
         HashSet<Entity> refresh;
+        World listened;
+        World Source => Server?.World ?? listened;
+
+        // The network for a client made without a server: from now on the markers of that server world are replicated
+        // here (with what they name), as for a joined server.
+        public void Listen(World server) => listened = server;
 
         // The client copy of a server entity, made on first use (copied again during a refresh); its entity references
         // point at copies.
         public Entity Mirror(Entity source)
         {
-            var server = Server.EntityManager;
+            var server = Source.EntityManager;
             if (source == Entity.Null || !server.Exists(source)) return Entity.Null;
             bool known = mirrors.TryGetValue(source, out var copy) && World.EntityManager.Exists(copy);
             if (known && refresh?.Add(source) != true) return copy;

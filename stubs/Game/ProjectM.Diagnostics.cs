@@ -62,13 +62,13 @@ namespace ProjectM
         }
     }
 
-    // Client: reads the player's ability input (input is the host's part; nothing to model here).
+    // Client: reads the player's held ability keys onto the local character's input (ReadAbilityKeys, ProjectM.TestPlayers.cs).
     public partial class AbilityInputSystem : SystemBase
     {
         public override void OnUpdate() => HandleInput();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void HandleInput() { }
+        public void HandleInput() => ReadAbilityKeys();
     }
 
     // The server's game settings; ToStruct gives the balance values the simulation reads.

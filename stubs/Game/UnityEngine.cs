@@ -372,7 +372,7 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
     }
 
-    public enum KeyCode { None, Escape, F7 }
+    public enum KeyCode { None, Escape, F7, Q, E }
 
     public static partial class Input
     {

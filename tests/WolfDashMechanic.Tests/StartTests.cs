@@ -1,4 +1,6 @@
+using HarmonyLib;
 using ProjectM;
+using Unity.Mathematics;
 using Xunit;
 
 namespace WolfDashMechanic.Tests;
@@ -24,5 +26,47 @@ public class StartTests
         using var host = new Loaded(client: true);
         Assert.True(host.Logged("Apresentação local de domos carregada."));
         Assert.False(File.Exists(Path.Combine(host.ConfigFolder, Plugin.Id + ".cfg")));
+    }
+
+    [Fact]
+    public void S3_UnloadCancelsEncountersPutsValuesBackAndRemovesPatches_ClientDisposeClearsDomes()
+    {
+        static bool Patched() => Harmony.GetAllPatchedMethods().Any(method => Harmony.GetPatchInfo(method).Owners.Contains(Plugin.Id));
+        using (var host = new Loaded())
+        {
+            Assert.True(host.RunUntil(() => host.Logged("TRISTAN_REGISTRADO")));
+            var manager = host.Server.EntityManager;
+            var tristan = WolfHost.Unit(host.Server.World, -1449631170);
+            var ana = host.Server.Join("Ana", at: new float3(-1120, 5, -460)).Character;
+            Assert.True(host.RunUntil(() => manager.GetComponentData<AbilityBar_Shared>(ana).CooldownRecoveryRate.Value == 100));
+            manager.SetComponentData(tristan, manager.GetComponentData<Health>(tristan) with { Value = 85000 });
+            Assert.True(host.RunUntil(() => host.Logged("TRISTAN_FIQUE_IMOVEL")));
+            Assert.Equal(0, manager.GetComponentData<AiMoveSpeeds>(tristan).Run.Value);
+            Assert.True(Patched());
+
+            host.Loader.UnloadAll();
+            Assert.False(Patched());
+            Assert.Equal(4, manager.GetComponentData<AiMoveSpeeds>(tristan).Run.Value);
+            Assert.Equal(1, manager.GetComponentData<AbilityBar_Shared>(ana).CooldownRecoveryRate.Value);
+        }
+        using (var host = new Loaded(client: true))
+        {
+            var world = host.Client.World;
+            WolfHost.Marker(world, float3.zero, DomeSettings.Normalize(25, 1.5f, 0.6f), WolfHost.Clock(world));
+            host.Frame();
+            var dome = Assert.Single(WolfHost.Domes);
+            world.Dispose();
+            Assert.False(dome);
+        }
+    }
+
+    [Fact]
+    public void S4_CreatureHealthBonusScalesTheGlobalMaxHealthModifier()
+    {
+        static float Modifier() => (float)new ServerGameSettings().ToStruct().UnitModifiers_Global.MaxHealthModifier;
+        using (new Loaded())
+            Assert.Equal(1f, Modifier());
+        using (new Loaded(false, "Combate/BonusVidaMonstrosPercentual=50"))
+            Assert.Equal(1.5f, Modifier());
     }
 }
