@@ -28,6 +28,38 @@ public class StartTests
         Assert.False(File.Exists(Path.Combine(host.ConfigFolder, Plugin.Id + ".cfg")));
     }
 
+    // The start of example/, run as its README says: lines on standard input, end of input unloads.
+    static string Start(string process, string input)
+    {
+        TextReader stdin = Console.In;
+        TextWriter stdout = Console.Out;
+        var output = new StringWriter();
+        try
+        {
+            Console.SetIn(new StringReader(input));
+            Console.SetOut(output);
+            System.Reflection.Assembly.Load("Example").EntryPoint!.Invoke(null, new object[] { new[] { process } });
+        }
+        finally
+        {
+            Console.SetIn(stdin);
+            Console.SetOut(stdout);
+        }
+        return output.ToString();
+    }
+
+    [Fact]
+    public void ServerAndClientStartsLoadThePlugin()
+    {
+        string server = Start("server", "join Ana\nwait 0.5\n");
+        Assert.Contains("Loading [WolfDashMechanic", server);
+        Assert.Contains("CHEFE_DUNGEON_REGISTRADO grupo=ev107:belmont", server);
+        Assert.Contains("[Host] Ana entrou", server);
+        string client = Start("client", "key F7\nscreen\n");
+        Assert.Contains("Apresentação local de domos carregada.", client);
+        Assert.Contains("\"Habilidades da arma\"", client);
+    }
+
     [Fact]
     public void S3_UnloadCancelsEncountersPutsValuesBackAndRemovesPatches_ClientDisposeClearsDomes()
     {
