@@ -34,10 +34,29 @@ public class BelmontTests
             Ana = Host.Server.Join("Ana", at: ana);
             if (bia is { } at) Bia = Host.Server.Join("Bia", at: at);
             M.SetHealth(Boss, health);
+            clock = new(Host);
         }
 
+        readonly RealClock clock;
         public Player[] Players => Bia == null ? new[] { Ana } : new[] { Ana, Bia };
         public bool Cast => M.GetComponentData<AbilityBar_Shared>(Boss).SyncedIsCasting;
+        public void Frame() => clock.Frame();
+        public void Run(double seconds) => clock.Until(() => false, seconds);
+
+        // Real-time frames; with `dodge` the players step off the warned whip half or onto a green tile, as the markers show.
+        public bool Until(Func<bool> done, double seconds, bool dodge = false) => clock.Until(() => done() || dodge && Dodge(), seconds);
+        public bool Until(string line, double seconds, bool dodge = false) => Until(() => Host.Logged(line), seconds, dodge);
+
+        bool Dodge()
+        {
+            var lanes = M.Markers(BelmontEncounter.WarningX);
+            var green = M.Markers(BelmontEncounter.SafeTileMarker);
+            foreach (var player in Players)
+                if (lanes.Count > 0) player.Move(M.At(lanes[0]).x < Split ? East : West);
+                else if (green.Count > 0) player.Move(M.At(green[0]));
+            return false;
+        }
+
         public void Dispose() => Host.Dispose();
     }
 
@@ -97,62 +116,45 @@ public class BelmontTests
     {
         using var fight = new Fight(.65f, West, East);
         var m = fight.M;
-        var run = Direct(fight);
-        run.Until("fase=Cross", 40);
+        // The whip comes first (the players dodge it), then 12 s of recovery.
+        Assert.True(fight.Until("BELMONT_FASE_INICIO chefe=" + fight.Boss + " fase=Cross", 30, dodge: true));
         var danger = m.Markers(BelmontEncounter.DangerTileMarker);
         var safe = m.Markers(BelmontEncounter.SafeTileMarker);
         Assert.Equal(30, danger.Count + safe.Count);
         Assert.NotEmpty(safe);
         fight.Ana.Move(m.At(danger[0]));
         fight.Bia.Move(m.At(safe[0]));
-        int ana = m.Hits(fight.Ana.Character).Count, bia = m.Hits(fight.Bia.Character).Count;
 
-        run.For(3.1);
-        Assert.Equal(ana, m.Hits(fight.Ana.Character).Count);
-        run.For(.2);
-        Assert.True(run.Logged("BELMONT_70_CRUZ chefe=" + fight.Boss + " golpe=1/3"));
-        Assert.Equal(ana + 1, m.Hits(fight.Ana.Character).Count);
-        Assert.Equal(-700, m.Hits(fight.Ana.Character)[^1].Change);
-        Assert.Equal(bia, m.Hits(fight.Bia.Character).Count);
+        fight.Run(3.05);
+        Assert.Equal(1000, fight.Ana.Life());
+        Assert.Empty(m.Hits(fight.Ana.Character));
+        Assert.True(fight.Until("BELMONT_70_CRUZ chefe=" + fight.Boss + " golpe=1/3", .4));
+        fight.Frame();
+        Assert.Equal(300, fight.Ana.Life());
+        Assert.Equal(1000, fight.Bia.Life());
     }
 
     [Fact]
-    public void B4_ChainBreaksWhenCrossedOrEscapedElsePullsAndPunishes()
+    public void B4_ChainedVictimWhoStaysIsPulledToBelmontAndPunished()
     {
+        using var fight = new Fight(.45f, West, East);
+        var (m, boss) = (fight.M, fight.Boss);
+        Assert.True(fight.Until("BELMONT_70_CRUZ chefe=" + boss + " golpe=3/3", 40, dodge: true));
         // Both stand off their block centres, where the victim's own block must not count as an escape.
-        float3 ana = West + new float3(1.5f, 0, 1.5f), bia = East + new float3(1.5f, 0, 1.5f);
-        using var fight = new Fight(.45f, ana, bia);
-        var m = fight.M;
-        var run = Direct(fight);
-        (Player Victim, Player Other) Chain()
-        {
-            fight.Ana.Move(ana);
-            fight.Bia.Move(bia);
-            run.Until("fase=Chain", 14);
-            var chain = Assert.Single(m.Markers(BelmontEncounter.ChainMarker));
-            Assert.Equal(fight.Boss, m.GetComponentData<SpawnSequenceForEntity>(chain).SecondaryTarget.GetEntityOnServer());
-            return m.At(chain).Equals(fight.Ana.Position) ? (fight.Ana, fight.Bia) : (fight.Bia, fight.Ana);
-        }
+        fight.Ana.Move(West + new float3(1.5f, 0, 1.5f));
+        fight.Bia.Move(East + new float3(1.5f, 0, 1.5f));
+        Assert.True(fight.Until("BELMONT_FASE_INICIO chefe=" + boss + " fase=Chain", 14));
+        var chain = Assert.Single(m.Markers(BelmontEncounter.ChainMarker));
+        Assert.Equal(boss, m.GetComponentData<SpawnSequenceForEntity>(chain).SecondaryTarget.GetEntityOnServer());
+        var (victim, other) = m.At(chain).Equals(fight.Ana.Position) ? (fight.Ana, fight.Bia) : (fight.Bia, fight.Ana);
+        Assert.Contains(fight.Host.ChatTo(other.Name), line => line.Contains("Corrente Sagrada! Em 5 segundos"));
+        Assert.Contains(fight.Host.ChatTo(victim.Name), line => line.Contains("Você está preso"));
 
-        run.Until("BELMONT_90_FIM", 15);
-        run.Until("BELMONT_70_CRUZ chefe=" + fight.Boss + " golpe=3/3", 25);
-        var (victim, other) = Chain();
-        Assert.Contains(m.Said(other), line => line.StartsWith("Corrente Sagrada! Em 5 segundos"));
-        Assert.Contains(m.Said(victim), line => line.StartsWith("Você está preso"));
-        // The other steps onto the chain's middle, .6 to its side.
-        float2 along = math.normalizesafe(victim.Position.xz - m.At(fight.Boss).xz);
-        other.Move((m.At(fight.Boss) + victim.Position) / 2 + new float3(-along.y, 0, along.x) * .6f);
-        run.Until("BELMONT_50_CORRENTE_ROMPIDA", .1);
-
-        (victim, _) = Chain();
-        victim.Move(m.At(m.Markers(BelmontEncounter.SafeTileMarker)[0]));
-        run.Until("BELMONT_50_CORRENTE_ROMPIDA", .1);
-
-        (victim, _) = Chain();
-        int hits = m.Hits(victim.Character).Count;
-        run.Until("BELMONT_50_CORRENTE_IMPACTO chefe=" + fight.Boss + " alvo=" + victim.Character, 5.2);
-        Assert.True(math.distance(victim.Position.xz, m.At(fight.Boss).xz) < 1.5f);
-        Assert.Equal(hits + 1, m.Hits(victim.Character).Count);
+        Assert.True(fight.Until("BELMONT_50_CORRENTE_IMPACTO chefe=" + boss + " alvo=" + victim.Character, 5.3));
+        fight.Frame();
+        Assert.True(math.distance(victim.Position.xz, m.At(boss).xz) < 1.5f);
+        Assert.Equal(300, victim.Life());
+        Assert.Equal(1000, other.Life());
     }
 
     [Fact]
@@ -160,22 +162,22 @@ public class BelmontTests
     {
         using var fight = new Fight(.25f, West, East);
         var m = fight.M;
-        var run = Direct(fight);
-        run.Until("fase=Siege", 80);
+        // Whip, cross and chain come first (the players dodge them and break the chain on a green tile).
+        Assert.True(fight.Until("BELMONT_FASE_INICIO chefe=" + fight.Boss + " fase=Siege", 62, dodge: true));
         var safe = m.Markers(BelmontEncounter.SafeTileMarker);
         Assert.Equal(24, m.Markers(BelmontEncounter.DangerTileMarker).Count);
         Assert.Equal(6, safe.Select(tile => m.At(tile).x).Distinct().Count());
         var gap = m.At(safe.Single(tile => m.At(tile).x == -1137.5f));
         fight.Bia.Move(gap);
         fight.Ana.Move(new float3(gap.x, 20, gap.z == -477.5f ? -467.5f : -477.5f));
-        int ana = m.Hits(fight.Ana.Character).Count, bia = m.Hits(fight.Bia.Character).Count;
 
-        run.For(2.7);
-        Assert.Equal(ana, m.Hits(fight.Ana.Character).Count);
-        run.For(.2);
-        Assert.Equal(ana + 1, m.Hits(fight.Ana.Character).Count);
-        Assert.Equal(bia, m.Hits(fight.Bia.Character).Count);
-        run.Until("BELMONT_30_ONDA chefe=" + fight.Boss + " onda=1/4", 2.5);
+        fight.Run(2.65);
+        Assert.Equal(1000, fight.Ana.Life());
+        Assert.Empty(m.Hits(fight.Ana.Character));
+        Assert.True(fight.Until(() => fight.Ana.Life() < 1000, .4));
+        Assert.Equal(300, fight.Ana.Life());
+        Assert.True(fight.Until("BELMONT_30_ONDA chefe=" + fight.Boss + " onda=1/4", 3));
+        Assert.Equal(1000, fight.Bia.Life());
     }
 
     [Fact]
@@ -292,6 +294,35 @@ public class BelmontTests
 
         StatChangeUtility.KillEntity(m, fight.Boss, Entity.Null, 0, StatChangeReason.Default, true);
         Assert.False(run.Update());
+    }
+
+    [Fact]
+    public void ChainBreaksWhenAnAllyCrossesItOrTheVictimReachesAnEscape()
+    {
+        float3 ana = West + new float3(1.5f, 0, 1.5f), bia = East + new float3(1.5f, 0, 1.5f);
+        using var fight = new Fight(.45f, ana, bia);
+        var m = fight.M;
+        var run = Direct(fight);
+        Player Chain()
+        {
+            fight.Ana.Move(ana);
+            fight.Bia.Move(bia);
+            run.Until("fase=Chain", 14);
+            return m.At(Assert.Single(m.Markers(BelmontEncounter.ChainMarker))).Equals(fight.Ana.Position) ? fight.Ana : fight.Bia;
+        }
+
+        run.Until("BELMONT_90_FIM", 15);
+        run.Until("BELMONT_70_CRUZ chefe=" + fight.Boss + " golpe=3/3", 25);
+        var victim = Chain();
+        var other = victim == fight.Ana ? fight.Bia : fight.Ana;
+        // The other steps onto the chain's middle, .6 to its side.
+        float2 along = math.normalizesafe(victim.Position.xz - m.At(fight.Boss).xz);
+        other.Move((m.At(fight.Boss) + victim.Position) / 2 + new float3(-along.y, 0, along.x) * .6f);
+        run.Until("BELMONT_50_CORRENTE_ROMPIDA", .1);
+
+        victim = Chain();
+        victim.Move(m.At(m.Markers(BelmontEncounter.SafeTileMarker)[0]));
+        run.Until("BELMONT_50_CORRENTE_ROMPIDA", .1);
     }
 
     [Fact]

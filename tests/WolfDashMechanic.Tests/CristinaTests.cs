@@ -32,7 +32,18 @@ public class CristinaTests
             Ana = Host.Server.Join("Ana", at: South);
             if (two) Bia = Host.Server.Join("Bia", at: North);
             M.SetHealth(Boss, health);
+            clock = new(Host);
         }
+
+        readonly RealClock clock;
+        public void Frame() => clock.Frame();
+        public bool Until(Func<bool> done, double seconds) => clock.Until(done, seconds);
+        // Real-time frames until the line is logged; with `revive` the host keeps Ana on her feet.
+        public bool Until(string line, double seconds, bool revive = false) => Until(() => { if (revive) M.Revive(Ana); return Host.Logged(line); }, seconds);
+
+        // The host kills the true relic at once, which ends the tithe.
+        public void BreakRelic() =>
+            StatChangeUtility.KillEntity(M, Props(Relic).Single(prop => !M.GetComponentData<Immortal>(prop).IsImmortal), Ana.Character, 0, StatChangeReason.Default, true);
 
         // The encounter built from Uriel's floor index as DungeonWolfScope builds it, updated with chosen times (no frames
         // run, so the program's own encounter for this boss stays still).
@@ -142,56 +153,58 @@ public class CristinaTests
     public void C4_ConfessionCrossesFollowThenBurstAndBurnWhoStaysInside()
     {
         using var chapel = new Chapel(.1f, two: true);
-        var (m, ana, bia) = (chapel.M, chapel.Ana, chapel.Bia);
-        var run = chapel.Direct();
-        run.Until("fase=Confession", 20);
+        var (host, m, ana, bia) = (chapel.Host, chapel.M, chapel.Ana, chapel.Bia);
+        // Sermon and tithe come first; the relic is broken at once and the players healed.
+        Assert.True(chapel.Until("fase=Tithe", 8));
+        chapel.BreakRelic();
+        m.Revive(ana, bia);
+        Assert.True(chapel.Until("fase=Confession", 3));
         var arms = m.Markers(CristinaEncounter.CrossX).Concat(m.Markers(CristinaEncounter.CrossZ)).ToList();
         Assert.Equal(4, arms.Count);
         Assert.Equal(2, arms.Count(arm => chapel.Target(arm) == ana.Character));
-        Assert.Contains(m.Said(ana), line => line.StartsWith("Confissão Forçada!"));
+        Assert.Contains(host.ChatTo("Ana"), line => line.Contains("Confissão Forçada!"));
 
-        run.For(3.1);
+        Assert.True(chapel.Until(() => host.ChatTo("Ana").Any(line => line.Contains("As cruzes ficaram no chão")), 3.3));
         var dropped = m.Markers(CristinaEncounter.CrossX);
         Assert.All(dropped, arm => Assert.Equal(Entity.Null, chapel.Target(arm)));
         Assert.Contains(dropped, arm => m.At(arm).Equals(ana.Position));
         bia.Move(bia.Position + new float3(0, 0, 4));
-        int hitsAna = m.Hits(ana.Character).Count, hitsBia = m.Hits(bia.Character).Count;
 
-        run.For(2);
-        Assert.Equal(-420, m.Hits(ana.Character)[^1].Change, 1);
+        Assert.True(chapel.Until(() => ana.Life() < 1000, 2.3));
+        Assert.Equal(580, ana.Life());
         Assert.Equal(2, m.Markers(CristinaEncounter.FireX).Count);
-        run.For(4);
-        Assert.Equal(new[] { -420f, -120, -120, -120 }, m.Hits(ana.Character).Skip(hitsAna).Select(hit => MathF.Round(hit.Change)));
-        Assert.Equal(hitsBia, m.Hits(bia.Character).Count);
-        Assert.Empty(m.Markers(CristinaEncounter.FireX));
+        Assert.True(chapel.Until(() => m.Markers(CristinaEncounter.FireX).Count == 0, 4.3));
+        Assert.Equal(220, ana.Life());
+        Assert.Equal(1000, bia.Life());
     }
 
     [Fact]
     public void C5_BellsRungInOrderEndTheLastPrayer()
     {
         using var chapel = new Chapel(.1f);
-        var (m, ana) = (chapel.M, chapel.Ana);
-        var run = chapel.Direct();
-        run.Until("fase=Bells", 30);
+        var (host, m, ana) = (chapel.Host, chapel.M, chapel.Ana);
+        // Sermon, tithe (its relic broken at once) and confession come first; the host keeps Ana on her feet.
+        Assert.True(chapel.Until("fase=Tithe", 8, revive: true));
+        chapel.BreakRelic();
+        Assert.True(chapel.Until("fase=Bells", 14, revive: true));
         Assert.Equal(3, chapel.Props(Bell).Count);
-        run.For(2.3);
-        Assert.Contains(m.Said(ana), line => line.StartsWith("Toquem os sinos"));
+        Assert.True(chapel.Until(() => host.ChatTo("Ana").Any(line => line.Contains("Toquem os sinos")), 3));
         var rings = new[] { CristinaEncounter.BellBlue, CristinaEncounter.BellGold, CristinaEncounter.BellViolet }
             .Select(kind => Assert.Single(m.Markers(kind))).ToList();
 
         foreach (var ring in rings)
         {
             ana.Move(Corner);
-            run.For(.05);
+            chapel.Until(() => false, .1);
             ana.Move(m.At(ring));
-            run.For(.05);
-            Assert.False(m.Exists(ring));
+            Assert.True(chapel.Until(() => !m.Exists(ring), .5));
         }
-        Assert.Contains(m.Said(ana), line => line.StartsWith("Sino 2/3"));
-        Assert.True(run.Logged("CRISTINA_SINOS_SUCESSO"));
+        chapel.Frame();
+        Assert.Contains(host.ChatTo("Ana"), line => line.Contains("Sino 2/3"));
+        Assert.True(host.Logged("CRISTINA_SINOS_SUCESSO chefe=" + chapel.Boss));
         Assert.Empty(chapel.Props(Bell));
-        run.For(5);
-        Assert.Equal(4, run.Log.Lines.Count(line => line.Contains("CRISTINA_FASE_INICIO")));
+        chapel.Until(() => false, 2.1);
+        Assert.Equal(4, host.Log.Count(line => line.Contains("CRISTINA_FASE_INICIO")));
     }
 
     [Fact]

@@ -2,7 +2,6 @@ using System.Reflection;
 using BepInEx.Logging;
 using GameHost;
 using ProjectM;
-using ProjectM.Network;
 using ProjectM.Sequencer;
 using ProjectM.Shared;
 using Stunlock.Core;
@@ -42,6 +41,7 @@ static class Arena
     }
 
     public static float Health(this EntityManager manager, Entity unit) => manager.GetComponentData<Health>(unit).Value;
+    public static int Life(this Player player) => (int)MathF.Round(player.World.EntityManager.Health(player.Character));
 
     // Live sequence markers whose LifeTime carries this kind.
     public static List<Entity> Markers(this EntityManager manager, float kind)
@@ -58,14 +58,6 @@ static class Arena
 
     public static List<string> ChatTo(this Loaded host, string name) =>
         host.Server.Chat.Where(line => line.StartsWith($"System {name}:")).ToList();
-
-    // Chat lines for the player that no frame has carried out yet.
-    public static List<string> Said(this EntityManager manager, Player player)
-    {
-        using var query = manager.CreateEntityQuery(ComponentType.ReadOnly<ChatMessageServerEvent>(), ComponentType.ReadOnly<SyncToUserBuffer>());
-        return query.ToEntityArray(Allocator.Temp).Where(e => manager.GetBuffer<SyncToUserBuffer>(e).Any(s => s.UserEntity == player.User))
-            .Select(e => manager.GetComponentData<ChatMessageServerEvent>(e).MessageText.ToString()).ToList();
-    }
 
     // The host puts the players back on their feet at full health (a respawn where they stood).
     public static void Revive(this EntityManager manager, params Player[] players)
