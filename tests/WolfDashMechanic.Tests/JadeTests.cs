@@ -50,24 +50,11 @@ public class JadeTests
     static void Hurt(EntityManager m, Entity target, Entity source, float amount) => m.AddComponentData(m.CreateEntity(),
         new StatChangeEvent { StatType = StatType.Health, Entity = target, Source = source, Change = -amount });
 
-    // Frames whose world time keeps pace with real time (RunUntil's frames run ahead of it, which would end the
-    // LifeTimes of the decoy and markers before the encounter's real-time telegraphs), until the condition holds.
-    static bool Until(Loaded host, Func<bool> done, double seconds)
-    {
-        var clock = System.Diagnostics.Stopwatch.StartNew();
-        while (!done())
-        {
-            if (clock.Elapsed.TotalSeconds > seconds) return false;
-            host.Run(0);
-        }
-        return true;
-    }
-
     // The server with the dungeons started by Uriel: Jade spawned and registered, and Ana in her arena.
     static (Loaded Host, EntityManager M, Entity Jade, Player Ana) Fight()
     {
         var host = new Loaded();
-        Assert.True(Until(host, () => host.Logged("JADE_REGISTRADA"), 10));
+        Assert.True(host.RunUntil(() => host.Logged("JADE_REGISTRADA"), 10));
         var m = host.Server.EntityManager;
         return (host, m, All<Health>(m, JadeEncounter.BossPrefab).Single(), host.Server.Join("Ana", 0, AnaAt));
     }
@@ -88,12 +75,12 @@ public class JadeTests
             Near(Home, m.GetComponentData<AggroConsumer>(jade).PreCombatPosition);
             // Uriel's leash brings her back to the rewritten spawn point, not to the marker.
             m.SetComponentData(jade, new Translation { Value = new float3(-1160, 10, -440) });
-            Assert.True(Until(host, () => math.distance(At(m, jade), Home) < 0.01f, 5));
+            Assert.True(host.RunUntil(() => math.distance(At(m, jade), Home) < 0.01f, 5));
             Hurt(m, jade, ana.Character, 15000);
-            Assert.True(Until(host, () => host.Logged("JADE_MIRA tiro=1"), 5));
+            Assert.True(host.RunUntil(() => host.Logged("JADE_MIRA tiro=1"), 5));
             int leashed = host.Log.Count(line => line.Contains("ev107:jade") && line.Contains("back home"));
             double until = host.Server.World.Time.ElapsedTime + 1.2;
-            Until(host, () => host.Server.World.Time.ElapsedTime > until, 5);
+            host.RunUntil(() => host.Server.World.Time.ElapsedTime > until, 5);
             Assert.Equal(leashed, host.Log.Count(line => line.Contains("ev107:jade") && line.Contains("back home")));
             Assert.True(At(m, jade).y > 15f);
         }
@@ -110,7 +97,7 @@ public class JadeTests
         var (host, m, jade, ana) = Fight();
         using var _ = host;
         Hurt(m, jade, ana.Character, 15000);
-        Assert.True(Until(host, () => host.Logged("JADE_MIRA tiro=1"), 5));
+        Assert.True(host.RunUntil(() => host.Logged("JADE_MIRA tiro=1"), 5));
         var perch = At(m, jade);
         Assert.Equal(15.02f, perch.y, 1);
         var speeds = m.GetComponentData<AiMoveSpeeds>(jade);
@@ -123,12 +110,12 @@ public class JadeTests
         Assert.Equal(ana.Character, sign.Target.GetEntityOnServer());
         Assert.Equal(jade, sign.SecondaryTarget.GetEntityOnServer());
         Assert.Contains(m.GetBuffer<SyncToUserBuffer>(aim).ToArray(), s => s.UserEntity == ana.User);
-        Assert.True(Until(host, () => host.Server.Chat.Contains("System Ana: Mira Traída 1/2! Fique atrás do boneco marcado em 4 segundos."), 2));
+        Assert.True(host.RunUntil(() => host.Server.Chat.Contains("System Ana: Mira Traída 1/2! Fique atrás do boneco marcado em 4 segundos."), 2));
         // Ana hides straight behind the decoy as seen from Jade.
         var decoyAt = At(m, decoy);
         var away = math.normalizesafe(decoyAt.xz - perch.xz) * 2.2f;
         ana.Move(decoyAt + new float3(away.x, 0, away.y));
-        Assert.True(Until(host, () => host.Logged("JADE_MIRA tiro=2"), 6));
+        Assert.True(host.RunUntil(() => host.Logged("JADE_MIRA tiro=2"), 6));
         Assert.True(host.Logged("JADE_DISPARO tiro=1 acertou_boneco=True"));
         Assert.Contains("System Ana: Jade atingiu o boneco!", host.Server.Chat);
         Assert.Equal(16.8f, math.abs(At(m, jade).z - perch.z), 1);
@@ -141,7 +128,7 @@ public class JadeTests
         var (host, m, jade, ana) = Fight();
         using var _ = host;
         Wound(m, jade, 0.45f);
-        Assert.True(Until(host, () => All<Projectile>(m).Length == 5, 5));
+        Assert.True(host.RunUntil(() => All<Projectile>(m).Length == 5, 5));
         Assert.True(host.Logged("JADE_ARENA_FOGO largura=30.0 profundidade=25.0 pisos=30 metades=15/15 eixo=X corte=-1160.00"));
         Near(new float3(-1157.7288f, 10.103244f, -461.9054f), At(m, jade));
         Assert.Contains("System Ana: Fogo Cruzado 1/4! Desvie das linhas de tiro.", host.Server.Chat);
@@ -151,7 +138,7 @@ public class JadeTests
         // Ana steps onto a lane ahead of the bullet: the encounter's own damage passes the boss's damage block.
         var shot = m.GetComponentData<Projectile>(bullets[2]);
         ana.Move(new float3(0, 10, 0) + math.lerp(shot.StartPosition, shot.EndPosition, 0.6f) * new float3(1, 0, 1));
-        Assert.True(Until(host, () => Health(m, ana.Character) < 1000f, 2));
+        Assert.True(host.RunUntil(() => Health(m, ana.Character) < 1000f, 2));
         Assert.Equal(820f, Health(m, ana.Character));
     }
 
@@ -161,7 +148,7 @@ public class JadeTests
         var (host, m, jade, ana) = Fight();
         using var _ = host;
         Wound(m, jade, 0.25f);
-        Assert.True(Until(host, () => host.Logged("JADE_MINAS total="), 5));
+        Assert.True(host.RunUntil(() => host.Logged("JADE_MINAS total="), 5));
         var mines = All<LifeTime>(m, Mine);
         Assert.True(mines.Length > 4);
         Assert.All(mines, e => Assert.Equal(LifeTimeEndAction.None, m.GetComponentData<LifeTime>(e).EndAction));
@@ -173,7 +160,7 @@ public class JadeTests
         // Ana stands on the red line, 86% of the way from the muzzle to the mine.
         float3 perch = At(m, jade), target = At(m, aim), spot = math.lerp(perch + 1.5f * Up, target, 0.86f);
         ana.Move(new float3(spot.x, target.y, spot.z));
-        Assert.True(Until(host, () => host.Logged("JADE_MINAS_DISPARO"), 8));
+        Assert.True(host.RunUntil(() => host.Logged("JADE_MINAS_DISPARO"), 8));
         Assert.True(host.Logged("JADE_MINAS_DISPARO interceptado=True"));
         Assert.Contains("System Ana: Tiro interceptado! As minas continuam armadas.", host.Server.Chat);
         Assert.All(mines, e => Assert.True(m.Exists(e)));
@@ -186,9 +173,9 @@ public class JadeTests
         var (host, m, jade, _) = Fight();
         using var _ = host;
         Wound(m, jade, 0.25f);
-        Assert.True(Until(host, () => All<LifeTime>(m, Mine).Length > 0, 5));
+        Assert.True(host.RunUntil(() => All<LifeTime>(m, Mine).Length > 0, 5));
         StatChangeUtility.KillEntity(m, jade, Entity.Null, host.Server.World.Time.ElapsedTime, StatChangeReason.Default, true);
-        Assert.True(Until(host, () => All<LifeTime>(m, Mine).Length == 0, 2));
+        Assert.True(host.RunUntil(() => All<LifeTime>(m, Mine).Length == 0, 2));
         Assert.True(host.Logged("JADE_MINAS_CAMPO_ENCERRADO"));
         Assert.Equal(4f, m.GetComponentData<AiMoveSpeeds>(jade).Run.Value);
         Assert.Empty(Markers(m, 7.5f, 7.72f));
@@ -203,7 +190,7 @@ public class JadeTests
         host.Frame();
         Assert.Equal(900f, Health(m, ana.Character));
         Hurt(m, jade, ana.Character, 15000);
-        Assert.True(Until(host, () => host.Logged("JADE_SNIPE_NATIVO"), 5));
+        Assert.True(host.RunUntil(() => host.Logged("JADE_SNIPE_NATIVO"), 5));
         Assert.True(m.GetComponentData<AbilityBar_Shared>(jade).SyncedIsCasting);
         Hurt(m, ana.Character, jade, 100);
         host.Frame();
@@ -231,7 +218,7 @@ public class JadeTests
         var sign = m.GetComponentData<SpawnSequenceForEntity>(stray);
         sign.SequenceGuid = new(TristanSignal.LeapSequence);
         m.SetComponentData(stray, sign);
-        Assert.True(Until(host, () => host.Logged("JADE_MINAS_LIMPEZA órfãs_removidas=2"), 4));
+        Assert.True(host.RunUntil(() => host.Logged("JADE_MINAS_LIMPEZA órfãs_removidas=2"), 4));
         Assert.False(m.Exists(orphan) || m.Exists(stray));
         Assert.True(m.Exists(far));
     }
@@ -466,7 +453,7 @@ public class JadeTests
         cm.AddComponentData(Model(boss), new HybridModelDOTSAnimator { AnimatorEntity = animator });
         var casting = Model(caster);
         cm.AddBuffer<AnimatorPlayAnimationBuffer>(casting);
-        Assert.True(Until(host, () => cm.GetBuffer<AnimatorPlayAnimationBuffer>(animator).Length > 0, 2));
+        Assert.True(host.RunUntil(() => cm.GetBuffer<AnimatorPlayAnimationBuffer>(animator).Length > 0, 2));
         host.Run(1);
         var clip = cm.GetBuffer<AnimatorPlayAnimationBuffer>(animator).ToArray().Single();
         Assert.Equal(Animator.StringToHash("Bandit_SnipeShot_Antip"), clip.StateNameHash);

@@ -52,7 +52,8 @@ public sealed class Loaded : IDisposable
         } while (clock.Elapsed.TotalSeconds < seconds);
     }
 
-    // Runs frames until the condition holds or the time runs out; returns whether it held.
+    // Runs frames until the condition holds or the time runs out; returns whether it held. Frames
+    // are paced as in Run, so the world's LifeTimes keep up with the encounters' Stopwatch.
     public bool RunUntil(Func<bool> done, double seconds = 5)
     {
         var clock = Stopwatch.StartNew();
@@ -60,7 +61,7 @@ public sealed class Loaded : IDisposable
         {
             if (clock.Elapsed.TotalSeconds > seconds) return false;
             Frame();
-            Thread.Sleep(20);
+            Thread.Sleep(50);
         }
         return true;
     }
