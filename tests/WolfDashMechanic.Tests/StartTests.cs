@@ -68,7 +68,7 @@ public class StartTests
         {
             Assert.True(host.RunUntil(() => host.Logged("TRISTAN_REGISTRADO")));
             var manager = host.Server.EntityManager;
-            var tristan = WolfHost.Unit(host.Server.World, -1449631170);
+            var tristan = host.Unit(-1449631170);
             var ana = host.Server.Join("Ana", at: new float3(-1120, 5, -460)).Character;
             Assert.True(host.RunUntil(() => manager.GetComponentData<AbilityBar_Shared>(ana).CooldownRecoveryRate.Value == 100));
             manager.SetComponentData(tristan, manager.GetComponentData<Health>(tristan) with { Value = 85000 });

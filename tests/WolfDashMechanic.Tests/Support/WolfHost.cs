@@ -18,19 +18,12 @@ static class WolfHost
 {
     public const int WolfPrefab = -1905691330;
 
-    public static Entity Unit(World world, int prefab)
-    {
-        var manager = world.EntityManager;
-        using var query = manager.CreateEntityQuery(ComponentType.ReadOnly<PrefabGUID>(), ComponentType.ReadOnly<Health>());
-        return query.ToEntityArray(Allocator.Temp).ToArray().Single(e => manager.GetComponentData<PrefabGUID>(e).GuidHash == prefab);
-    }
-
     // The alpha wolf once the plug-in registered it, at the given share of its maximum health.
     public static Entity Wolf(Loaded host, float health = 1f)
     {
         Assert.True(host.RunUntil(() => host.Logged("CHEFE_DUNGEON_REGISTRADO grupo=ev11:loboalfa")));
         host.Run(0.1);
-        var wolf = Unit(host.Server.World, WolfPrefab);
+        var wolf = host.Unit(WolfPrefab);
         var manager = host.Server.EntityManager;
         var state = manager.GetComponentData<Health>(wolf);
         state.Value = state.MaxHealth.Value * health;
