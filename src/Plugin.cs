@@ -339,8 +339,8 @@ public sealed class Plugin : BasePlugin
         if (diagnostics == null) return;
         diagnostics.Update(__instance);
         SacredFinalGate.Observe(__instance.World);
-        DungeonRewardChests.Observe(__instance.World);
         DungeonAutoStart.Observe(__instance.World);
+        DungeonRewardChests.Observe(__instance.World);
         // Recovery keeps running each group update until it reports completion, then the reference
         // is dropped so it never repeats in this session.
         if (recovery?.Update(__instance.World) == true) recovery = null;

@@ -410,14 +410,29 @@ public class DungeonTests
     [Fact]
     public void D11_RewardRestoreFillsTheListedChestsAndClearsTheEntry()
     {
-        using var host = new Loaded(false, "Dungeon/ReinicioAutomaticoMinutos=0", "Recompensas/RestituirPlots=86,xx");
-        Assert.True(host.RunUntil(() => host.Logged("BAUS_DG_RESTITUIDO plot=86"), 2));
-        var chest = Chest(host, AngelChest);
-        Assert.Equal(150, Count(host, chest, "viva.fortaleza.selo-do-anjo-divino"));
-        Assert.Equal(1, Count(host, chest, "Item_Ingredient_PowerCore"));
-        var file = File.ReadAllLines(Path.Combine(host.ConfigFolder, Plugin.Id + ".cfg"));
-        Assert.Equal("RestituirPlots =", Assert.Single(file, line => line.StartsWith("RestituirPlots")).TrimEnd());
+        using (var host = new Loaded(false, "Dungeon/ReinicioAutomaticoMinutos=0", "Recompensas/RestituirPlots=86,xx"))
+        {
+            Assert.True(host.RunUntil(() => host.Logged("BAUS_DG_RESTITUIDO plot=86"), 2));
+            var chest = Chest(host, AngelChest);
+            Assert.Equal(150, Count(host, chest, "viva.fortaleza.selo-do-anjo-divino"));
+            Assert.Equal(1, Count(host, chest, "Item_Ingredient_PowerCore"));
+            Assert.Equal("RestituirPlots =", Entry(host));
+        }
+
+        // With the default auto start the run begins at the server start: the entry waits until that run ends.
+        using var started = new Loaded(false, "Recompensas/RestituirPlots=107");
+        Assert.True(started.RunUntil(() => started.Logged("Uriel: run started plot=107"), 2));
+        started.Run(6);
+        Assert.False(started.Logged("BAUS_DG_RESTITUIDO"));
+        Assert.Equal("RestituirPlots = 107", Entry(started));
+        Uriel.Core.Events.Stop((CastleEventService.Run)Runs[107], "stopped");
+        Assert.True(started.RunUntil(() => started.Logged("BAUS_DG_RESTITUIDO plot=107"), 7));
+        Assert.Equal(150, Count(started, Chest(started, BelmontChest), "viva.cacadores.selo-do-belmont"));
+        Assert.Equal("RestituirPlots =", Entry(started));
     }
+
+    static string Entry(Loaded host) => Assert.Single(File.ReadAllLines(Path.Combine(host.ConfigFolder, Plugin.Id + ".cfg")),
+        line => line.StartsWith("RestituirPlots")).TrimEnd();
 
     [Fact]
     public void D12_FinalGateStaysClosedUntilAllSevenHolyGroupsAreDead()
