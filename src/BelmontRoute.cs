@@ -7,13 +7,13 @@ using Unity.Mathematics;
 
 namespace WolfDashMechanic;
 
-// Rota a pé dentro da arena de Belmont, com a mesma colisão de tiles de ReadWalkableTiles.
-// Um único ponto (o destino) quer dizer caminho reto livre; mais pontos, que algo está no meio.
+// A walking route inside Belmont's arena, with the same tile collision as ReadWalkableTiles.
+// A single point (the destination) means a clear straight path; more points mean something is in between.
 internal static class BelmontRoute
 {
-    // Grade de 1 unidade com vizinhança 4. Uma célula livre num raio de .55 (mais que meio passo)
-    // garante que nenhuma parede passa entre duas células vizinhas livres. O trecho reto usa .3 e
-    // amostras a cada .25, então qualquer parede que cruze o trecho é vista.
+    // A 1-unit grid with 4 neighbours. A cell free within a radius of .55 (more than half a step)
+    // ensures no wall passes between two free neighbouring cells. The straight stretch uses .3 and
+    // samples every .25, so any wall that crosses the stretch is seen.
     const float Step = 1f, CellClearance = .55f, LineClearance = .3f, Sample = .25f;
     static readonly int2[] Neighbours = { new(1, 0), new(-1, 0), new(0, 1), new(0, -1) };
 
@@ -38,8 +38,8 @@ internal static class BelmontRoute
             }
             if (Clear(from, to)) { route.Add(to); return true; }
 
-            // Busca em largura da célula de `from` até a de `to`; as duas valem mesmo encostadas
-            // numa parede, porque o jogador ou o chefe já está ali.
+            // Breadth-first search from the cell of `from` to the cell of `to`; both count even against
+            // a wall, because the player or the boss is already there.
             int2 start = Cell(from), goal = Cell(to);
             var previous = new Dictionary<int2, int2> { [start] = start };
             var open = new Queue<int2>();
@@ -64,8 +64,8 @@ internal static class BelmontRoute
             for (int2 cell = previous[goal]; !cell.Equals(start); cell = previous[cell]) path.Add(Center(cell, from.y));
             path.Add(from);
             path.Reverse();
-            // Puxa o fio: de cada ponto segue até o mais distante visível em linha reta. Vizinhos da
-            // grade já são transitáveis, então sempre se avança ao menos um ponto.
+            // Pulls the string: from each point it goes on to the farthest one visible in a straight line.
+            // Grid neighbours are already walkable, so it always advances at least one point.
             for (int at = 0; at < path.Count - 1;)
             {
                 int next = path.Count - 1;

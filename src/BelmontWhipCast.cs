@@ -7,8 +7,8 @@ using Unity.Entities;
 
 namespace WolfDashMechanic;
 
-// Força o chicote nativo de Belmont com um pré-cast de duração escolhida. Como o snipe da Jade,
-// altera só a instância da habilidade no próprio chefe e guarda o tempo original para Restore.
+// Forces Belmont's native whip with a pre-cast of a chosen duration. Like Jade's snipe, it changes
+// only the ability instance on the boss itself and keeps the original time for Restore.
 internal sealed class BelmontWhipCast
 {
     Entity ability;
@@ -22,8 +22,8 @@ internal sealed class BelmontWhipCast
         EntityManager manager = world.EntityManager;
         ServerScriptMapper script = world.GetExistingSystemManaged<ServerScriptMapper>();
         if (script == null || !manager.Exists(boss)) return false;
-        // Chamadas seguidas sem Restore reaproveitam a instância já preparada, e o tempo original
-        // é guardado uma única vez.
+        // Repeated calls without Restore reuse the instance already prepared, and the original time
+        // is kept only once.
         if (!manager.HasComponent<AbilityCastTimeData>(ability))
         {
             Restore(world, boss);
@@ -34,8 +34,8 @@ internal sealed class BelmontWhipCast
         time.MaxCastTime = new ModifiableFloat(seconds);
         manager.SetComponentData(ability, time);
         script.GetServerGameManager().ForceCastAbilityGroup(boss, group);
-        // Só conta como cast nativo quando a barra do chefe aceitou o grupo forçado ou já está
-        // lançando o chicote.
+        // It counts as a native cast only when the boss's bar accepted the forced group or is already
+        // casting the whip.
         return manager.TryGetComponentData(boss, out AbilityBar_Shared bar)
             && (bar.ForceCastGroup == group || bar.CastAbility.GetEntityOnServer() == ability);
     }
@@ -45,7 +45,7 @@ internal sealed class BelmontWhipCast
         if (ability == Entity.Null) return;
         EntityManager manager = world.EntityManager;
         if (manager.HasComponent<AbilityCastTimeData>(ability)) manager.SetComponentData(ability, original);
-        // Um chicote forçado que ainda não começou não deve sair depois da fase.
+        // A forced whip that has not started yet must not come out after the phase.
         if (manager.TryGetComponentData(boss, out AbilityBar_Shared bar) && bar.ForceCastGroup == group)
         {
             bar.ForceCastGroup = default;
@@ -55,8 +55,8 @@ internal sealed class BelmontWhipCast
         group = default;
     }
 
-    // Procura na barra do próprio chefe o grupo cujo nome tem "Whip" e, nele, a instância de cast
-    // (não o prefab) que tem tempo de cast.
+    // Looks in the boss's own bar for the group whose name contains "Whip" and, in it, for the cast
+    // instance (not the prefab) that has a cast time.
     static bool TryFindWhip(World world, Entity boss, out PrefabGUID group, out Entity ability)
     {
         EntityManager manager = world.EntityManager;
