@@ -262,7 +262,7 @@ internal sealed class AngelSeals(ManualLogSource log)
                 // its score, so a fresh one at 3.2 (at least 10.24 × 0.75 ≈ 7.7) beats a reused
                 // one at 6 (at most 36 × 0.1 = 3.6).
                 var score = (i == 0 ? 1F : nearest)
-                    * (0.75F + 0.25F * Random.Shared.NextSingle());
+                    * (0.75F + 0.25F * System.Random.Shared.NextSingle());
                 if (repeated)
                 {
                     score *= 0.10F;

@@ -1465,7 +1465,7 @@ sealed class CombatDiagnostics
     {
         var query = manager.CreateEntityQuery(new EntityQueryDesc
         {
-            Options = EntityQueryOptions.IncludePrefab | EntityQueryOptions.IncludeMetaChunks,
+            Options = EntityQueryOptions.IncludeMetaChunks,
             All = new[]
             {
                 ComponentType.ReadOnly<PrefabGUID>(),

@@ -408,13 +408,15 @@ internal sealed class JadeEncounter
         float previous = barrageProgress;
         barrageProgress = checkedProgress;
         // Progress advances even without damage, so a later damage-enabled tick does not sweep the
-        // stretch already flown.
-        if (!applyDamage) return;
+        // stretch already flown. The sweep ends where the sector's clear stretch does, so walls
+        // stop the shots.
+        float reach = crossfireClearReach[barrageSector] / BulletRange;
+        if (!applyDamage || previous >= reach) return;
 
         foreach (var (_, start, end) in barrageBullets)
         {
             var a = math.lerp(start.xz, end.xz, previous);
-            var b = math.lerp(start.xz, end.xz, checkedProgress);
+            var b = math.lerp(start.xz, end.xz, math.min(checkedProgress, reach));
             foreach (var (victim, _, position) in players)
             {
                 // volleyHits limits a player to one hit per volley, even when crossing several

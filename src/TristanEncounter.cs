@@ -195,6 +195,8 @@ internal sealed class TristanEncounter
             case Stage.Guard:
                 if (players.Count == 0)
                 {
+                    // A boss left mid-jump is put down where the jump lands.
+                    if (stage == Stage.Jump) Place(manager, boss, center);
                     EndMechanic(manager, boss);
                     break;
                 }
@@ -208,7 +210,7 @@ internal sealed class TristanEncounter
                 UpdateHunt(world, boss, now);
                 break;
             case Stage.ExecutionJump:
-                if (players.Count == 0) { EndMechanic(manager, boss); break; }
+                if (players.Count == 0) { Place(manager, boss, center); EndMechanic(manager, boss); break; }
                 SuppressBoss(world, boss);
                 AdvanceExecutionJump(world, boss, health, now);
                 break;

@@ -134,7 +134,8 @@ internal sealed class TristanPresentation
             // gone.
             markedPlayers.Clear();
             // A dead local player sees no warnings, whatever the notices or markers say.
-            if (player != Entity.Null && manager.TryGetComponentData(player, out Health health) && health.IsDead) guard = mark = false;
+            bool dead = player != Entity.Null && manager.TryGetComponentData(player, out Health health) && health.IsDead;
+            if (dead) guard = mark = false;
             // Clears the chat mark deadline once mark is off, including on death, so a revival
             // does not bring an old mark back.
             if (!mark) markUntil = 0;
@@ -164,9 +165,9 @@ internal sealed class TristanPresentation
                     // Aegis and execution markers flag their target whoever it is, not just the
                     // local player.
                     if (TristanSignal.IsAegis(lifetime)) markedPlayers.Add(target);
-                    // Only markers aimed at the local player can raise guard or mark, and only
+                    // Only markers aimed at the living local player can raise guard or mark, and only
                     // when their lifetime decodes to a notice.
-                    if (target != player || !TristanSignal.TryDecode(lifetime, out var notice)) continue;
+                    if (dead || target != player || !TristanSignal.TryDecode(lifetime, out var notice)) continue;
                     guard |= notice == TristanNotice.Guard;
                     mark |= notice == TristanNotice.Mark;
                 }

@@ -214,13 +214,18 @@ public class JadeTests
             return e;
         }
         Entity orphan = Place(Mine, Home + new float3(8, 0, 3)), far = Place(Mine, new float3(0, 0, 0)), stray = Place(Marker, Home);
-        m.SetComponentData(stray, new LifeTime { Duration = 7.21f, EndAction = LifeTimeEndAction.None });
-        var sign = m.GetComponentData<SpawnSequenceForEntity>(stray);
-        sign.SequenceGuid = new(TristanSignal.LeapSequence);
-        m.SetComponentData(stray, sign);
+        // The effect's own prefab with the same traits is a template, not a stray marker: it stays.
+        var template = prefabs[new PrefabGUID(Marker)];
+        foreach (var marker in new[] { stray, template })
+        {
+            m.SetComponentData(marker, new LifeTime { Duration = 7.21f, EndAction = LifeTimeEndAction.None });
+            var sign = m.GetComponentData<SpawnSequenceForEntity>(marker);
+            sign.SequenceGuid = new(TristanSignal.LeapSequence);
+            m.SetComponentData(marker, sign);
+        }
         Assert.True(host.RunUntil(() => host.Logged("JADE_MINAS_LIMPEZA órfãs_removidas=2"), 4));
         Assert.False(m.Exists(orphan) || m.Exists(stray));
-        Assert.True(m.Exists(far));
+        Assert.True(m.Exists(far) && m.Exists(template));
     }
 
     // A Jade of the test's own with an encounter built as DungeonWolfScope builds it (Uriel's floor index), driven through
