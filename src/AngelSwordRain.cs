@@ -75,7 +75,7 @@ internal sealed class AngelSwordRain(ManualLogSource log)
 
         while (swords.Count < MaximumSwords && candidates.Count > 0)
         {
-            var index = Random.Shared.Next(candidates.Count);
+            var index = System.Random.Shared.Next(candidates.Count);
             var point = candidates[index];
             candidates.RemoveAt(index);
             var instance = manager.Instantiate(source);
