@@ -118,7 +118,7 @@ internal sealed class DashExplosion(ManualLogSource log, int damagePercent, Dome
             marker = manager.Instantiate(sequence);
 
             var data = manager.GetComponentData<SpawnSequenceForEntity>(marker);
-            data.SequenceGuid = new(1560723347);
+            data.SequenceGuid = new(DomeProtocol.ElectricDomeSequence);
             data.Scale = 0f;
             data.PlayOnSelf = true;
             manager.SetComponentData(marker, data);

@@ -202,12 +202,12 @@ internal sealed class DomePresentation
             // These are four fixed rings at elevations 0°, 15°, 30° and 45°. They are not in Arcs,
             // so they never flicker. Each ring has 65 points so that the last point equals the
             // first and the loop closes.
-            for (var arc = 0; arc < 4; arc++)
+            for (var ring = 0; ring < 4; ring++)
             {
-                var azimuth = arc * MathF.PI / 12f;
-                var polar = CreateLine(root, 65, arc == 0 ? 0.19f : 0.09f);
+                var elevation = ring * MathF.PI / 12f;
+                var line = CreateLine(root, 65, ring == 0 ? 0.19f : 0.09f);
                 for (var step = 0; step <= 64; step++)
-                    polar.SetPosition(step, Surface(azimuth, step * (MathF.Tau / 64f)));
+                    line.SetPosition(step, Surface(elevation, step * (MathF.Tau / 64f)));
             }
             var arcs = new LineRenderer[14];
             for (var arc = 0; arc < arcs.Length; arc++)

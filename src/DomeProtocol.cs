@@ -37,10 +37,10 @@ internal static class DomeProtocol
         var y = MathF.Round(settings.Hold * 20f) / 100f;
         // x and y are at most 0.4 and 0.2, so the root stays at 0.8 or more. The result is a unit
         // quaternion.
-        var xy = math.sqrt(1f - x * x - y * y);
+        var zwLength = math.sqrt(1f - x * x - y * y);
         // One 32-second clock period maps to a full turn, which atan2 recovers in Elapsed.
         var angle = (float)(Wrap(time) * (Math.PI / 16d));
-        return new(x, y, xy * math.sin(angle), xy * math.cos(angle));
+        return new(x, y, zwLength * math.sin(angle), zwLength * math.cos(angle));
     }
 
     internal static double Elapsed(double now, quaternion rotation)

@@ -109,11 +109,11 @@ internal sealed class JadeEncounter
         crossfireActive = true;
         barrageSector = 0;
         AngelWave.InterruptNativeCast(world, boss);
-        StartBarragedSector(world, boss, now);
+        StartBarrageSector(world, boss, now);
     }
 
     // Floor tiles of this room at the home level, one per planar position.
-    private System.Collections.Generic.List<float3> ReadArenaTiles()
+    private List<float3> ReadArenaTiles()
     {
         var allTiles = _floorAt.DeclaringType?.GetMethod(
             "All", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
@@ -125,7 +125,7 @@ internal sealed class JadeEncounter
         {
             return new();
         }
-        var points = new System.Collections.Generic.List<float3>();
+        var points = new List<float3>();
         // Tiles at the same planar position within the height band are kept once.
         var seen = new HashSet<float2>();
         foreach (var state in states)
@@ -289,7 +289,7 @@ internal sealed class JadeEncounter
         finally { polygon.Dispose(); }
     }
 
-    private void StartBarragedSector(World world, Entity boss, double now)
+    private void StartBarrageSector(World world, Entity boss, double now)
     {
         var manager = world.EntityManager;
         // Destroys bullets left over from the previous sector.
@@ -308,7 +308,7 @@ internal sealed class JadeEncounter
     internal void AdvanceCrossfire(World world, Entity boss, double now, bool applyDamage)
     {
         var manager = world.EntityManager;
-        // Hits are traced before any sector change, because StartBarragedSector destroys the
+        // Hits are traced before any sector change, because StartBarrageSector destroys the
         // flying bullets and their paths.
         TraceBarrageHits(manager, boss, now, applyDamage);
         if (now >= sectorEndsAt)
@@ -324,7 +324,7 @@ internal sealed class JadeEncounter
                 miraAfterCrossfire = !minesPhase;
                 return;
             }
-            StartBarragedSector(world, boss, now);
+            StartBarrageSector(world, boss, now);
             return;
         }
         HoldBossAt(manager, boss, CrossfirePosition(barrageSector),
@@ -425,12 +425,12 @@ internal sealed class JadeEncounter
                     !manager.TryGetComponentData(victim, out Health health) || health.IsDead ||
                     health.Value <= 0f) continue;
                 volleyHits.Add(victim);
-                const int barrageChange = 262662;
-                var change = StatChangeEvent.CreateDefaultStatChangeFlags() | barrageChange;
+                const int barrageFlags = 262662;
+                var flags = StatChangeEvent.CreateDefaultStatChangeFlags() | barrageFlags;
                 // Damage is 18 percent of maximum health, for example 180 for a maximum of 1000.
                 var damage = StatChangeEvent.CreateStatChangeEvent(
                     manager, StatType.Health, victim, -BarrageDamage * health.MaxHealth.Value,
-                    change, StatChangeReason.VampiricCurse, boss);
+                    flags, StatChangeReason.VampiricCurse, boss);
                 barrageDamageEvents.Add(damage);
             }
         }
@@ -951,7 +951,7 @@ internal sealed class JadeEncounter
     {
         var muzzle = perch + new float3(0f, MuzzleHeight, 0f);
         var aim = aimedAt + new float3(0f, AimHeight, 0f);
-        float decoyHit = FirstHit(muzzle, aim, decoy, AimHeight, 0f, 2.1f);
+        float decoyHit = FirstHit(muzzle, aim, decoy, 0.95f, 0f, 2.1f);
         if (!math.isfinite(decoyHit)) return false;
         foreach (var (_, _, position) in roster)
         {
@@ -1167,9 +1167,9 @@ internal sealed class JadeEncounter
         var selected = legalMinePerches[System.Random.Shared.Next(legalMinePerches.Count)];
         targetMine = selected.Mine;
         minePerch = MinePerches[selected.TargetPerch];
-        var target = mines[targetMine].Position;
+        var minePosition = mines[targetMine].Position;
         mineAim = TristanSignal.PublishJadeAim(
-            world, Entity.Null, boss, target, AimMarkerLifetime(selected.TargetPerch, true), players);
+            world, Entity.Null, boss, minePosition, AimMarkerLifetime(selected.TargetPerch, true), players);
         // originalSpeeds is still unset here, so a failure leaves nothing to restore.
         if (mineAim == Entity.Null) { ClearMines(manager); return; }
 
@@ -1260,7 +1260,7 @@ internal sealed class JadeEncounter
     /// <summary>
     /// The shot's end point sits 0.04 units above the given point.
     /// </summary>
-    internal static float3 MineGround(float3 point) => point + new float3(0, AimPerchMarkerStep, 0);
+    internal static float3 MineGround(float3 point) => point + new float3(0, 0.04f, 0);
 
     internal bool HasMine(Entity entity) => mines.Exists(mine => mine.Entity == entity);
 
@@ -1311,23 +1311,23 @@ internal sealed class JadeEncounter
     private bool FindDummy(World world, float3 origin, float3 near, float3? avoid,
         float3? followingPerch, bool preferNear, out float3 point, out float3 behind)
     {
-        int firstDirection = System.Random.Shared.Next(144);
+        int firstValue = System.Random.Shared.Next(144);
         float firstAngle = System.Random.Shared.NextSingle() * 2f * MathF.PI;
         // (pass == 0) == preferNear: with preferNear the near rings are searched first and the far
         // rings second, otherwise the other way round. One search tries at most 72 + 144 = 216
         // spots.
         for (int pass = 0; pass < 2; pass++)
-        for (int pair = 0; pair < (pass == 0 == preferNear ? 72 : 144); pair++)
+        for (int attempt = 0; attempt < (pass == 0 == preferNear ? 72 : 144); attempt++)
         {
-            bool ground = pass == 0 == preferNear;
-            int valueCount = ground ? 72 : 144;
+            bool nearRings = pass == 0 == preferNear;
+            int valueCount = nearRings ? 72 : 144;
             // 29 shares no factor with 72 or 144, so stepping by 29 from a random start visits
             // every value exactly once per pass.
-            int value = (firstDirection + pair * 29) % valueCount;
+            int value = (firstValue + attempt * 29) % valueCount;
             float direction = firstAngle + (value % 24) * (2f * MathF.PI / 24f);
             // value % 24 picks one of 24 angles 15 degrees apart and value / 24 picks the ring.
             // Near rings are 1.2, 2.15 and 3.1 units; far rings are 4 to 9 units.
-            float radius = ground
+            float radius = nearRings
                 ? 1.2f + value / 24 * 0.95f
                 : 4f + value / 24;
             point = near + new float3(MathF.Cos(direction), 0, MathF.Sin(direction)) * radius;
@@ -1348,7 +1348,7 @@ internal sealed class JadeEncounter
                 math.distancesq(near.xz, behind.xz) > 81f ||
                 !HasRoute(world, near, behind) ||
                 !math.isfinite(FirstHit(origin + new float3(0, MuzzleHeight, 0),
-                    behind + new float3(0, AimHeight, 0), point, AimHeight, 0, 2.1f)))
+                    behind + new float3(0, AimHeight, 0), point, 0.95f, 0, 2.1f)))
                 continue;
 
             // The following shot must also find a decoy from the next perch.

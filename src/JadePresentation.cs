@@ -113,7 +113,7 @@ namespace WolfDashMechanic
             {
                 foreach (Entity entity in entities)
                 {
-                    if (manager.GetComponentData<PrefabGUID>(entity).GuidHash != 651179295)
+                    if (manager.GetComponentData<PrefabGUID>(entity).GuidHash != DomeProtocol.NetworkedSequencePrefab)
                         continue;
                     DestroyState destroy = default;
                     // Markers being destroyed are left out of seen, so their visuals are removed
@@ -123,7 +123,7 @@ namespace WolfDashMechanic
 
                     SpawnSequenceForEntity marker = manager.GetComponentData<SpawnSequenceForEntity>(entity);
                     float duration = manager.GetComponentData<LifeTime>(entity).Duration;
-                    if (marker.SequenceGuid.GuidHash == 1923790265 && IsDuration(duration, 0.55f))
+                    if (marker.SequenceGuid.GuidHash == BelmontEncounter.GroundFireSequence && IsDuration(duration, BelmontEncounter.EffectLifetime))
                     {
                         seen.Add(entity);
                         // The marker is kept in seen even when its sequence entity no longer
@@ -132,7 +132,7 @@ namespace WolfDashMechanic
                             belmontFires[entity] = marker.SequenceInstance.Id;
                         continue;
                     }
-                    if (marker.Scale != 0f || marker.SequenceGuid.GuidHash != 1612669957)
+                    if (marker.Scale != 0f || marker.SequenceGuid.GuidHash != TristanSignal.LeapSequence)
                         continue;
 
                     float3 position = manager.GetComponentData<Translation>(entity).Value;
@@ -149,7 +149,7 @@ namespace WolfDashMechanic
                     {
                         seen.Add(entity);
                     }
-                    else if (IsDuration(duration, 0.93f))
+                    else if (IsDuration(duration, JadeEncounter.ShotSoundMarkerTime))
                     {
                         seen.Add(entity);
                         // A shot that fails to play is not recorded, so it is retried on the next
@@ -160,16 +160,16 @@ namespace WolfDashMechanic
                     else if (JadeEncounter.TryReadAimPerch(duration, true, out float3 perch))
                     {
                         seen.Add(entity);
-                        Vector3 from = new Vector3(perch.x, perch.y + 1.5f, perch.z);
+                        Vector3 from = new Vector3(perch.x, perch.y + JadeEncounter.MuzzleHeight, perch.z);
                         Vector3 to = new Vector3(position.x, position.y + 0.04f, position.z);
                         // InverseLerp clamps to 0..1 and gives the fraction along from→to where
                         // the height reaches position.y + 1.95. With the perch at y 10 (from.y
                         // 11.5) and the marker at y 0, this is (1.95 − 11.5) / (0.04 − 11.5) ≈
                         // 0.83, so the ground line starts 83% of the way along.
-                        float groundAt = Mathf.InverseLerp(from.y, to.y, position.y + 1.95f);
+                        float groundAt = Mathf.InverseLerp(from.y, to.y, position.y + JadeEncounter.InterceptionHeight);
                         TraceVisual trace = GetTrace(entity, now);
                         SetTrace(trace, from, to, Vector3.Lerp(from, to, groundAt), position.y + 0.16f);
-                        AdvanceTracePose(manager, marker.SecondaryTarget.GetSyncedEntityOrNull(), trace, now, 6f);
+                        AdvanceTracePose(manager, marker.SecondaryTarget.GetSyncedEntityOrNull(), trace, now, JadeEncounter.MineWarningSeconds);
                     }
                     else if (DrawMine(manager, entity, marker, duration, new Vector3(position.x, position.y, position.z), now))
                     {
@@ -183,10 +183,10 @@ namespace WolfDashMechanic
                             ? targetTranslation.Value
                             : position;
                         TraceVisual trace = GetTrace(entity, now);
-                        Vector3 from = new Vector3(targetPerch.x, targetPerch.y + 1.5f, targetPerch.z);
-                        Vector3 to = new Vector3(target.x, target.y + 0.95f, target.z);
+                        Vector3 from = new Vector3(targetPerch.x, targetPerch.y + JadeEncounter.MuzzleHeight, targetPerch.z);
+                        Vector3 to = new Vector3(target.x, target.y + JadeEncounter.AimHeight, target.z);
                         SetTrace(trace, from, to, from, target.y + 0.16f);
-                        AdvanceTracePose(manager, marker.SecondaryTarget.GetSyncedEntityOrNull(), trace, now, 4f);
+                        AdvanceTracePose(manager, marker.SecondaryTarget.GetSyncedEntityOrNull(), trace, now, JadeEncounter.TelegraphTime);
                     }
                 }
             }
@@ -253,9 +253,9 @@ namespace WolfDashMechanic
 
         private bool DrawTristanWarning(EntityManager manager, Entity entity, float duration, Vector3 point)
         {
-            bool ring = IsDuration(duration, 4.19f);
-            bool wideRing = IsDuration(duration, 6.19f);
-            bool lane = IsDuration(duration, 4.53f);
+            bool ring = IsDuration(duration, TristanSignal.IndividualCircleMarkerTime);
+            bool wideRing = IsDuration(duration, TristanSignal.GroupCircleMarkerTime);
+            bool lane = IsDuration(duration, TristanSignal.ExecutionLaneMarkerTime);
             if (!ring && !wideRing && !lane)
                 return false;
             // Floor warnings are built once and never moved afterwards.
@@ -299,11 +299,11 @@ namespace WolfDashMechanic
 
         private bool DrawBelmontLane(EntityManager manager, Entity entity, SpawnSequenceForEntity marker, float duration, Vector3 center)
         {
-            bool forwardLane = IsDuration(duration, 7.21f);
-            bool sideLane = IsDuration(duration, 7.33f);
-            bool wideForward = IsDuration(duration, 8.21f);
-            bool wideSafe = IsDuration(duration, 8.33f);
-            bool whip = IsDuration(duration, 8.45f);
+            bool forwardLane = IsDuration(duration, BelmontEncounter.WarningX);
+            bool sideLane = IsDuration(duration, BelmontEncounter.WarningZ);
+            bool wideForward = IsDuration(duration, BelmontEncounter.DangerTileMarker);
+            bool wideSafe = IsDuration(duration, BelmontEncounter.SafeTileMarker);
+            bool whip = IsDuration(duration, BelmontEncounter.ChainMarker);
             if (!forwardLane && !sideLane && !wideForward && !wideSafe && !whip)
                 return false;
 
@@ -356,9 +356,9 @@ namespace WolfDashMechanic
 
         private bool DrawCristinaPose(EntityManager manager, Entity entity, SpawnSequenceForEntity marker, float duration)
         {
-            bool aoeCast = IsDuration(duration, 16.13f);
+            bool aoeCast = IsDuration(duration, CristinaEncounter.SermonPose);
             // This reads as (neither cast duration) || world == null.
-            if (!aoeCast && !IsDuration(duration, 16.17f) || world == null)
+            if (!aoeCast && !IsDuration(duration, CristinaEncounter.PrayerPose) || world == null)
                 return false;
             // belmontFires doubles as a "cast already started" flag here. The entry is stored even
             // when Play did not run, with Entity.Null, so the lookup chain is attempted only once
@@ -392,16 +392,16 @@ namespace WolfDashMechanic
 
         private bool DrawCristinaMark(EntityManager manager, Entity entity, SpawnSequenceForEntity marker, float duration, Vector3 point)
         {
-            bool forwardWide = IsDuration(duration, 9.11f);
-            bool sideWide = IsDuration(duration, 9.15f);
-            bool tether = IsDuration(duration, 9.19f);
+            bool forwardWide = IsDuration(duration, CristinaEncounter.SermonX);
+            bool sideWide = IsDuration(duration, CristinaEncounter.SermonZ);
+            bool tether = IsDuration(duration, CristinaEncounter.RelicBeam);
             // 9.31 and 9.35 are both lanes and also burning. burning only changes the colour.
-            bool sideLane = IsDuration(duration, 9.23f) || IsDuration(duration, 9.31f);
-            bool forwardLane = IsDuration(duration, 9.27f) || IsDuration(duration, 9.35f);
-            bool burning = IsDuration(duration, 9.31f) || IsDuration(duration, 9.35f);
-            bool blueRing = IsDuration(duration, 15.39f);
-            bool plainRing = IsDuration(duration, 15.43f);
-            bool purpleRing = IsDuration(duration, 15.47f);
+            bool sideLane = IsDuration(duration, CristinaEncounter.CrossX) || IsDuration(duration, CristinaEncounter.FireX);
+            bool forwardLane = IsDuration(duration, CristinaEncounter.CrossZ) || IsDuration(duration, CristinaEncounter.FireZ);
+            bool burning = IsDuration(duration, CristinaEncounter.FireX) || IsDuration(duration, CristinaEncounter.FireZ);
+            bool blueRing = IsDuration(duration, CristinaEncounter.BellBlue);
+            bool plainRing = IsDuration(duration, CristinaEncounter.BellGold);
+            bool purpleRing = IsDuration(duration, CristinaEncounter.BellViolet);
             if (!forwardWide && !sideWide && !tether && !sideLane && !forwardLane && !blueRing && !plainRing && !purpleRing)
                 return false;
 
@@ -525,8 +525,8 @@ namespace WolfDashMechanic
 
         private bool DrawMine(EntityManager manager, Entity entity, SpawnSequenceForEntity marker, float duration, Vector3 point, long now)
         {
-            bool throwing = IsDuration(duration, 0.43f);
-            bool exploding = IsDuration(duration, 1.17f);
+            bool throwing = IsDuration(duration, JadeEncounter.MineShotMarkerTime);
+            bool exploding = IsDuration(duration, JadeEncounter.MineBlastMarkerTime);
             if (!throwing && !exploding)
                 return false;
 
@@ -547,7 +547,7 @@ namespace WolfDashMechanic
                 Translation ownerTranslation = default;
                 if (manager.TryGetComponentData(marker.Target.GetSyncedEntityOrNull(), ref ownerTranslation))
                 {
-                    Vector3 from = new Vector3(ownerTranslation.Value.x, ownerTranslation.Value.y + 1.5f, ownerTranslation.Value.z);
+                    Vector3 from = new Vector3(ownerTranslation.Value.x, ownerTranslation.Value.y + JadeEncounter.MuzzleHeight, ownerTranslation.Value.z);
                     // The throw travels the full path in 0.35 s, with the tail 0.23 behind the
                     // head. At 0.175 s the segment covers 0.27–0.5 of the path, and at the end it
                     // covers 0.77–1.0.
@@ -566,7 +566,7 @@ namespace WolfDashMechanic
             float radius = 0.5f + Mathf.Clamp01(elapsed * 2f) * 2.3f;
             for (int i = 0; i < mine.Line.positionCount; i++)
             {
-                float angle = i * (6.2831855f / mine.Line.positionCount);
+                float angle = i * (MathF.Tau / mine.Line.positionCount);
                 mine.Line.SetPosition(i, point + new Vector3(radius * Mathf.Cos(angle), 0.14f, radius * Mathf.Sin(angle)));
             }
             return true;
