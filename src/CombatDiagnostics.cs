@@ -44,8 +44,9 @@ sealed class CombatDiagnostics
     {
         this.log = log;
         this.verbose = verbose;
-        // The order single, double, triple fixes the index each stage type reads in `types`.
-        types = [single, doubleDash, triple];
+        // The order single, double, triple fixes the index each stage type reads in
+        // `enabledTypes`.
+        enabledTypes = [single, doubleDash, triple];
         this.explosion = explosion;
         this.tristanDamage = tristanDamage;
         this.jadeDamage = jadeDamage;
@@ -379,8 +380,8 @@ sealed class CombatDiagnostics
                             TryRead<AbilityBar_Shared>(
                                 manager,
                                 cast.Character,
-                                out var active) &&
-                            active.CastAbility.GetEntityOnServer() == cast.Ability)
+                                out var bar) &&
+                            bar.CastAbility.GetEntityOnServer() == cast.Ability)
                         {
                             AngelWave.InterruptNativeCast(system.World, cast.Character);
                         }
@@ -435,9 +436,9 @@ sealed class CombatDiagnostics
                     }
 
                     var target = ReadAggroTarget(manager, cast.Character);
-                    // `types` is indexed by the stage type's integer value, in constructor order:
-                    // single, double, triple. The enum order must match that.
-                    if (types[(int)stage.Type] &&
+                    // `enabledTypes` is indexed by the stage type's integer value, in constructor
+                    // order: single, double, triple. The enum order must match that.
+                    if (enabledTypes[(int)stage.Type] &&
                         TryRead<Health>(manager, cast.Character, out var castHealth) &&
                         !castHealth.IsDead)
                     {
@@ -456,7 +457,7 @@ sealed class CombatDiagnostics
                             target.Entity,
                             target.Scope,
                             domePhase);
-                        if (verbose && types[(int)stage.Type])
+                        if (verbose && enabledTypes[(int)stage.Type])
                         {
                             log.LogInfo($"CAST wolf={cast.Character} {stage.Type} {stage.Segment}/{stage.Count} cast={castId} grupo={groupId} alvo={target.Entity} escopo={target.Scope} fase_domo={domePhase} t={cast.Time:F3}");
                         }
@@ -508,7 +509,7 @@ sealed class CombatDiagnostics
                     }
 
                     pending.Remove(interruption.Character);
-                    if (verbose && types[(int)cast.Stage.Type])
+                    if (verbose && enabledTypes[(int)cast.Stage.Type])
                     {
                         log.LogInfo($"CAST_INTERROMPIDO wolf={interruption.Character} {StageLabel(cast)}");
                     }
@@ -550,8 +551,8 @@ sealed class CombatDiagnostics
                     // The && binds tighter than the ||. The spawn is skipped when it is neither of
                     // the two dash prefabs, when it has no owner, when the owner is not a
                     // registered dungeon wolf, or when the dash is already tracked.
-                    if (prefab != 81963686 &&
-                        prefab != -2129505691 ||
+                    if (prefab != DashCatalog.Dash &&
+                        prefab != DashCatalog.FinalDash ||
                         !TryRead<EntityOwner>(manager, entity, out owner) ||
                         !dungeonWolves.Contains(owner.Owner) ||
                         dashes.ContainsKey(entity))
@@ -576,7 +577,7 @@ sealed class CombatDiagnostics
                             // This keeps a disabled stage from being linked to the wolf's next
                             // dash.
                             pending.Remove(owner.Owner);
-                            if (!types[(int)cast.Stage.Type])
+                            if (!enabledTypes[(int)cast.Stage.Type])
                                 continue;
                             // "criador" means the spawn's creator is the cast's own ability
                             // entity. "ordem_e_prefab" means the link rests only on timing and a
@@ -593,9 +594,8 @@ sealed class CombatDiagnostics
                     var targetScope = target.Scope;
                     if (targetEntity == Entity.Null && cast != null)
                     {
-                        var fallback = cast.Target;
                         targetScope = cast.Scope;
-                        targetEntity = fallback;
+                        targetEntity = cast.Target;
                     }
                     // A dash with no linked cast is tracked only when something will use it:
                     // verbose logging or the explosion mechanic.
@@ -917,16 +917,16 @@ sealed class CombatDiagnostics
                     continue;
                 }
                 // Level and health are set again only after the spawn tag is gone and health is
-                // positive. `recovered` is true only on the first pass after registration, which
+                // positive. `firstPass` is true only on the first pass after registration, which
                 // lets SetHealth treat that pass as initial setup. Later passes rewrite health
                 // only when the maximum has drifted from the configured value.
                 if (!manager.HasComponent<SpawnTag>(boss) &&
                     health.MaxHealth.Value > 0f && health.Value > 0f)
                 {
-                    var recovered = initializingBosses.Remove(boss);
+                    var firstPass = initializingBosses.Remove(boss);
                     DungeonBossHealth.SetLevel(manager, boss, level);
                     if (maximumHealth > 0 && health.MaxHealth.Value != maximumHealth)
-                        DungeonBossHealth.SetHealth(manager, boss, health, maximumHealth, recovered);
+                        DungeonBossHealth.SetHealth(manager, boss, health, maximumHealth, firstPass);
                 }
             }
             foreach (var boss in expired)
@@ -1097,8 +1097,8 @@ sealed class CombatDiagnostics
             {
                 foreach (var entity in entities)
                 {
-                    var player = manager.GetComponentData<Health>(entity);
-                    if (!player.IsDead && player.Value > 0f &&
+                    var playerHealth = manager.GetComponentData<Health>(entity);
+                    if (!playerHealth.IsDead && playerHealth.Value > 0f &&
                         !manager.HasComponent<Dead>(entity) &&
                         TristanEncounter.TryReadPlayerUser(manager, entity, out _))
                     {
@@ -1262,19 +1262,19 @@ sealed class CombatDiagnostics
         // The explosion origin is the first confirmed hit position. Failing that, it is the last
         // finite position of the dash owner (TrackPosition records the owner, not the dash
         // entity). If neither exists, nothing goes off.
-        if ((dash.ImpactPosition ?? dash.LastPosition) is not float3 originalPosition)
+        if ((dash.ImpactPosition ?? dash.LastPosition) is not float3 origin)
         {
             log.LogWarning($"EXPLOSAO_CANCELADA dash={entity} motivo=posicao_indisponivel");
             return;
         }
         var manager = world.EntityManager;
         if (!dungeonWolves.Contains(dash.Owner) ||
-            !TryRead<Health>(manager, dash.Owner, out var boss) ||
-            boss.IsDead || boss.Value <= 0f)
+            !TryRead<Health>(manager, dash.Owner, out var bossHealth) ||
+            bossHealth.IsDead || bossHealth.Value <= 0f)
         {
             return;
         }
-        explosion.Trigger(world, dash.Owner, originalPosition, entity);
+        explosion.Trigger(world, dash.Owner, origin, entity);
     }
 
     private static void TrackPosition(EntityManager manager, Dash dash)
@@ -1479,7 +1479,7 @@ sealed class CombatDiagnostics
             foreach (var entity in entities)
             {
                 var prefab = manager.GetComponentData<PrefabGUID>(entity).GuidHash;
-                if (prefab == 2107447145)
+                if (prefab == JadeEncounter.NativeMinePrefab)
                 {
                     EntityOwner data = default;
                     var owner = manager.TryGetComponentData<EntityOwner>(entity, ref data)
@@ -1514,7 +1514,7 @@ sealed class CombatDiagnostics
                     }
                     continue;
                 }
-                if (prefab != 651179295)
+                if (prefab != DomeProtocol.NetworkedSequencePrefab)
                     continue;
 
                 var effectLifetime = manager.GetComponentData<LifeTime>(entity);
@@ -1525,7 +1525,7 @@ sealed class CombatDiagnostics
                     Math.Abs(effectLifetime.Duration - 7.21f) > 0.001f ||
                     !TryRead<SpawnSequenceForEntity>(manager, entity, out var spawn) ||
                     spawn.Scale != 0f ||
-                    spawn.SequenceGuid.GuidHash != 1612669957)
+                    spawn.SequenceGuid.GuidHash != TristanSignal.LeapSequence)
                 {
                     continue;
                 }
@@ -1581,7 +1581,7 @@ sealed class CombatDiagnostics
     /// Each hook logs only its first failure for the life of this object. Later failures of the
     /// same hook are silent.
     /// </summary>
-    private void ReportError(string hook, System.Exception error)
+    private void ReportError(string hook, Exception error)
     {
         if (errors.Add(hook))
             log.LogError($"Falha no diagnóstico de {hook}: {error}");
@@ -1591,7 +1591,7 @@ sealed class CombatDiagnostics
 
     private readonly ManualLogSource log;
     private readonly bool verbose;
-    private readonly bool[] types;
+    private readonly bool[] enabledTypes;
     private readonly DashExplosion? explosion;
     private readonly PaladinBeam paladinBeam;
     private readonly DungeonPhaseProtection phaseProtection;

@@ -146,10 +146,10 @@ internal sealed class PlayerCombatTuning(float npcBonusPercent, bool fullHealing
 
             if (manager.TryGetComponentData(source, ref creator))
             {
-                Entity server = creator.Creator.GetEntityOnServer();
-                if (server != source)
+                Entity creatorEntity = creator.Creator.GetEntityOnServer();
+                if (creatorEntity != source)
                 {
-                    Attacker attacker = ResolveAttacker(manager, server, links - 1, out player);
+                    Attacker attacker = ResolveAttacker(manager, creatorEntity, links - 1, out player);
                     if (attacker != Attacker.Unknown)
                     {
                         return attacker;

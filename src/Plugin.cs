@@ -183,7 +183,7 @@ public sealed class Plugin : BasePlugin
         // Intercept while the original change still contains the vampire-caused cause.
         // The native destroy-on-death system can remove that field before later reads.
         Patch(typeof(ProjectM.Gameplay.Systems.StatChangeSystem), "OnUpdate", nameof(BeforeStatChange));
-        Patch(typeof(ProjectM.MultiplyAbsorbCapByUnitStatsSystem), "OnUpdate",
+        Patch(typeof(MultiplyAbsorbCapByUnitStatsSystem), "OnUpdate",
             nameof(AfterAbsorbScaling), true);
         // This is patched only when there is a real bonus, so the native settings are untouched by
         // default.
@@ -304,7 +304,7 @@ public sealed class Plugin : BasePlugin
     static void AfterCollision(ProjectM.Gameplay.Systems.HitCastColliderProcessSystem_Recursive __instance)
         => diagnostics?.ReadDefenseBuffers(__instance);
 
-    static void AfterAbsorbScaling(ProjectM.MultiplyAbsorbCapByUnitStatsSystem __instance)
+    static void AfterAbsorbScaling(MultiplyAbsorbCapByUnitStatsSystem __instance)
         => PhantomAegis.AfterAbsorbScaling(__instance);
 
     static void BeforeStatChange(ProjectM.Gameplay.Systems.StatChangeSystem __instance)
@@ -370,7 +370,7 @@ public sealed class Plugin : BasePlugin
     static void AfterNativeSpellbook(ProjectM.UI.SpellbookMenuMapperSystem __instance)
         => weaponSlotsClient?.ReadSpellbookIcons(__instance);
 
-    static void BeforeServerWeaponChat(ProjectM.ChatMessageSystem __instance)
+    static void BeforeServerWeaponChat(ChatMessageSystem __instance)
     {
         WeaponEnchantments.ReadChat(__instance);
         weaponSlotsServer?.ReadChat(__instance);

@@ -13,13 +13,13 @@ internal sealed class ValdazoRecovery
     private const ulong Owner = 76561199498517174UL;
     private const long StaleLocks = 17213423632L;
 
-    private ManualLogSource dl;
-    private ConfigEntry<bool> dm;
+    private ManualLogSource log;
+    private ConfigEntry<bool> armed;
     private long readyAt;
     private long connectedAt;
 
     public ValdazoRecovery(ManualLogSource log, ConfigEntry<bool> armed)
-    { dl = log; dm = armed; }
+    { this.log = log; this.armed = armed; }
 
     internal bool Update(World world)
     {
@@ -65,20 +65,20 @@ internal sealed class ValdazoRecovery
                 {
                     state.Value._Value &= ~removed;
                     em.SetComponentData(character, state);
-                    dl.LogInfo($"VALDAZO_RECUPERADA flags_removidas={(BuffModificationTypes)removed} flags_preservadas={(BuffModificationTypes)state.Value._Value}");
+                    log.LogInfo($"VALDAZO_RECUPERADA flags_removidas={(BuffModificationTypes)removed} flags_preservadas={(BuffModificationTypes)state.Value._Value}");
                 }
                 // Disconnecting restarts the five-second timer, so only continuous connected time
                 // counts.
                 if (!user.IsConnected) { connectedAt = 0; return false; }
                 if (connectedAt == 0) connectedAt = now;
                 if (now - connectedAt < 5 * Stopwatch.Frequency || (state.Value._Value & StaleLocks) != 0) return false;
-                dl.LogInfo("VALDAZO_RECUPERACAO_FINALIZADA movimento_e_habilidades_liberados=True");
+                log.LogInfo("VALDAZO_RECUPERACAO_FINALIZADA movimento_e_habilidades_liberados=True");
                 // Saving persists the disabled setting beyond this session.
-                dm.Value = false; dm.ConfigFile.Save();
+                armed.Value = false; armed.ConfigFile.Save();
                 return true;
             }
         }
-        catch (System.Exception ex) { dl.LogWarning($"VALDAZO_RECUPERACAO_ERRO {ex.Message}"); }
+        catch (System.Exception ex) { log.LogWarning($"VALDAZO_RECUPERACAO_ERRO {ex.Message}"); }
         return false;
     }
 }
