@@ -19,7 +19,7 @@ namespace WolfDashMechanic
         private static readonly AssetGuid ShieldGraph = AssetGuid.FromString("2d1cf0854814c0945af55010cf532e31");
         private static readonly PrefabGUID BuffSource = new(1101435246);
         private const string VisualSource = "(Sequence)AB_Illusion_PhantomAegis_Buff_MagicSource";
-        private ManualLogSource el;
+        private ManualLogSource log;
         private readonly Dictionary<Entity, Entity> sequences;
         private readonly Dictionary<Entity, GameObject> replacements;
         private readonly List<Entity> removed;
@@ -29,7 +29,7 @@ namespace WolfDashMechanic
 
         public TristanAegis(ManualLogSource log)
         {
-            el = log;
+            this.log = log;
             sequences = new Dictionary<Entity, Entity>();
             replacements = new Dictionary<Entity, GameObject>();
             removed = new List<Entity>();
@@ -70,7 +70,7 @@ namespace WolfDashMechanic
                 {
                     sequence = Start(world, target, position);
                     sequences.Add(target, sequence);
-                    el.LogInfo($"TRISTAN_EGIDE_VISUAL jogador={target} nativa={sequence != Entity.Null}");
+                    log.LogInfo($"TRISTAN_EGIDE_VISUAL jogador={target} nativa={sequence != Entity.Null}");
                 }
                 // While the native sequence is alive and not ending, no fallback is placed. Once
                 // it ends, the fallback takes over and the sequence is not restarted.
@@ -103,7 +103,7 @@ namespace WolfDashMechanic
                 // A partly started sequence is stopped. Only the first failure is logged until
                 // Clear resets the flag.
                 TristanVisualSequence.Stop(manager, live);
-                if (!reported) el.LogWarning("TRISTAN_EGIDE_SEQUENCIA " + e.Message);
+                if (!reported) log.LogWarning("TRISTAN_EGIDE_SEQUENCIA " + e.Message);
                 reported = true;
                 return Entity.Null;
             }

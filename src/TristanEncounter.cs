@@ -163,26 +163,26 @@ internal sealed class TristanEncounter
         if (stage == Stage.Idle && now < nextProbe) return true;
 
         ReadPlayers(manager);
-        bool playersPresent = hadPlayers;
+        bool playersSeen = hadPlayers;
         // This means players were seen before, none are alive in the arena now, and every player
         // who took part is dead or gone. It stays false while any participant is still alive
         // anywhere.
-        bool participants = playersPresent && players.Count == 0 && AllParticipantsDead(manager);
+        bool wiped = playersSeen && players.Count == 0 && AllParticipantsDead(manager);
         // A full-health boss whose aggro is not on an arena player counts as an abandoned attempt.
         // In an execution stage it counts as one regardless of aggro.
-        bool invalidArena = playersPresent && !participants && health.Value >= health.MaxHealth.Value
+        bool invalidArena = playersSeen && !wiped && health.Value >= health.MaxHealth.Value
             && (stage is Stage.ExecutionJump or Stage.ExecutionWarning or Stage.Execution
                 || !HasArenaTarget(manager, boss));
-        if (playersPresent && (participants || invalidArena))
+        if (playersSeen && (wiped || invalidArena))
         {
             // Every participant died, or a full-health boss lost its arena target:
             // restore Tristan and allow a fresh attempt.
-            if (participants) RecoverBoss(manager, boss, health);
+            if (wiped) RecoverBoss(manager, boss, health);
             Cancel(world, boss);
             log.LogInfo($"TRISTAN_TENTATIVA_REINICIADA chefe={boss}");
             return true;
         }
-        if (playersPresent)
+        if (playersSeen)
             foreach (var player in players) attemptPlayers.Add(player.Unit);
 
         // A phase cast started this tick replaces the stage switch below for the tick.
@@ -246,16 +246,16 @@ internal sealed class TristanEncounter
         EntityManager manager = world.EntityManager;
         // Only the first start jumps to the arena center. Later calls raise the guard where the
         // boss already stands.
-        bool run = !used;
+        bool jump = !used;
         if (!manager.TryGetComponentData(boss, out AiMoveSpeeds speeds)) return false;
-        if (run && !TryCenter(world, out center)) return false;
+        if (jump && !TryCenter(world, out center)) return false;
 
         originalSpeeds = speeds;
         hadPlayers = used = true;
         try
         {
             AngelWave.InterruptNativeCast(world, boss);
-            if (run) BeginPhaseJump(world, boss, from, now, Stage.Jump);
+            if (jump) BeginPhaseJump(world, boss, from, now, Stage.Jump);
             else
             {
                 center = from;
@@ -266,9 +266,9 @@ internal sealed class TristanEncounter
             foreach (var player in players)
             {
                 attemptPlayers.Add(player.Unit);
-                if (run) Tell(manager, player.User, "Tristan se prepara para a guarda. Fique atento.");
+                if (jump) Tell(manager, player.User, "Tristan se prepara para a guarda. Fique atento.");
             }
-            log.LogInfo($"TRISTAN_FIQUE_IMOVEL chefe={boss} salto={run} posicao={center} jogadores={players.Count}");
+            log.LogInfo($"TRISTAN_FIQUE_IMOVEL chefe={boss} salto={jump} posicao={center} jogadores={players.Count}");
             return true;
         }
         catch
@@ -394,10 +394,10 @@ internal sealed class TristanEncounter
         departed.Clear();
         foreach (var prompt in prompts)
         {
-            Entity unit = prompt.Key, id = prompt.Value;
+            Entity unit = prompt.Key, signal = prompt.Value;
             if (!players.Exists(player => player.Unit == unit))
             {
-                TristanSignal.Destroy(manager, id);
+                TristanSignal.Destroy(manager, signal);
                 lastPositions.Remove(unit);
                 departed.Add(unit);
             }
@@ -410,8 +410,8 @@ internal sealed class TristanEncounter
         // && binds tighter than ||, so the forced-movement flag check is a single alternative.
         // Input shorter than 0.1 or a move shorter than 0.005 units is ignored as noise.
         if (math.lengthsq(direction) < 0.01f || math.lengthsq(displacement) < 0.000025f
-            || manager.TryGetComponentData(unit, out BuffableFlagState player)
-            && player.IsSet(ForcedMovementFlag))
+            || manager.TryGetComponentData(unit, out BuffableFlagState flags)
+            && flags.IsSet(ForcedMovementFlag))
             return false;
         // Any knockback buff means the displacement was not chosen by the player.
         if (manager.HasBuffer<BuffBuffer>(unit))

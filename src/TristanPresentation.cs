@@ -26,7 +26,7 @@ internal sealed class TristanPresentation
     private static readonly PrefabGUID TauntBuff = new(-128147204);
     private static readonly AssetGuid TauntGraph = AssetGuid.FromString("2d1cf0854814c0945af55010cf532e31");
     private const string TauntName = "(Sequence)VHunter_Leader_VBlood_Emote_OnAggro_Buff";
-    private ManualLogSource ev;
+    private ManualLogSource log;
     private readonly TristanAegis aegis;
     private readonly HashSet<Entity> markedPlayers = [];
     private readonly Dictionary<Entity, Entity> poses = [];
@@ -45,8 +45,8 @@ internal sealed class TristanPresentation
 
     public TristanPresentation(ManualLogSource log)
     {
-        ev = log;
-        aegis = new(ev);
+        this.log = log;
+        aegis = new(log);
     }
 
     internal void ReadChat(World candidate)
@@ -65,9 +65,9 @@ internal sealed class TristanPresentation
                 string text = chatEvent.MessageText.ToString();
                 AcceptNotice(text, now);
                 if (text == TristanSignal.GuardMessage)
-                    ev.LogInfo("TRISTAN_CLIENTE_GUARDA recebida_pelo_chat=True");
+                    log.LogInfo("TRISTAN_CLIENTE_GUARDA recebida_pelo_chat=True");
                 if (text.StartsWith(TristanSignal.MarkMessage, StringComparison.Ordinal))
-                    ev.LogInfo("TRISTAN_CLIENTE_MARCA recebida_pelo_chat=True");
+                    log.LogInfo("TRISTAN_CLIENTE_MARCA recebida_pelo_chat=True");
             }
         // Runs after the notices, so a notice read in this pass reaches the overlay this frame
         // unless the 30 Hz throttle skips the call.
@@ -144,7 +144,7 @@ internal sealed class TristanPresentation
             {
                 foreach (var entity in entities)
                 {
-                    if (manager.GetComponentData<PrefabGUID>(entity).GuidHash != 651179295) continue;
+                    if (manager.GetComponentData<PrefabGUID>(entity).GuidHash != DomeProtocol.NetworkedSequencePrefab) continue;
                     // The query still returns markers that are being destroyed, so they are
                     // skipped here.
                     if (manager.TryGetComponentData(entity, out DestroyState state) && state.Value != DestroyStateEnum.Alive) continue;
@@ -190,7 +190,7 @@ internal sealed class TristanPresentation
             // Hides the warnings after a failure. Only the first failure is logged, so the log is
             // not flooded at 30 updates per second.
             TristanOverlay.Reset();
-            if (!reported) ev.LogError($"Falha no aviso visual do Tristan: {ex}");
+            if (!reported) log.LogError($"Falha no aviso visual do Tristan: {ex}");
             reported = true;
         }
     }
@@ -207,8 +207,8 @@ internal sealed class TristanPresentation
         }
         var boss = signal.Target.GetSyncedEntityOrNull();
         // Only a boss whose prefab matches this hash and that has a position gets the pose.
-        if (!manager.Exists(boss) || !manager.TryGetComponentData(boss, out PrefabGUID id) || id.GuidHash != -1449631170 ||
-            !manager.TryGetComponentData(boss, out Translation boss_position)) return;
+        if (!manager.Exists(boss) || !manager.TryGetComponentData(boss, out PrefabGUID id) || id.GuidHash != TristanEncounter.BossPrefab ||
+            !manager.TryGetComponentData(boss, out Translation bossPosition)) return;
         Entity visual = Entity.Null;
         try
         {
@@ -216,7 +216,7 @@ internal sealed class TristanPresentation
             // retried on the next marker.
             if (!manager.Exists(tauntPrefab)) tauntPrefab = TristanVisualSequence.Find(candidate, TauntBuff, TauntName, TauntGraph);
             if (tauntPrefab == Entity.Null) return;
-            TristanVisualSequence.Play(manager, boss, tauntPrefab, boss_position, out visual);
+            TristanVisualSequence.Play(manager, boss, tauntPrefab, bossPosition, out visual);
             if (!manager.Exists(visual)) return;
             // Recorded only once the visual exists, so RemoveExpiredPoses can stop it when the
             // marker goes away.
@@ -224,13 +224,13 @@ internal sealed class TristanPresentation
             TristanVisualSequence.Stop(manager, signal.SequenceInstance.Id);
             signal.Scale = 0;
             manager.SetComponentData(marker, signal);
-            ev.LogInfo($"TRISTAN_POSE_AGGRO chefe={boss}");
+            log.LogInfo($"TRISTAN_POSE_AGGRO chefe={boss}");
         }
         catch (Exception ex)
         {
             // Stops any visual created before the failure. The warning is logged once per world.
             TristanVisualSequence.Stop(manager, visual);
-            if (!poseErrorReported) ev.LogWarning($"TRISTAN_POSE_AGGRO_ERRO {ex.Message}");
+            if (!poseErrorReported) log.LogWarning($"TRISTAN_POSE_AGGRO_ERRO {ex.Message}");
             poseErrorReported = true;
         }
     }
@@ -287,7 +287,7 @@ internal sealed class TristanPresentation
         // Survives scene loads. Only Clear destroys it.
         UnityEngine.Object.DontDestroyOnLoad(root);
         root.AddComponent<TristanOverlay>();
-        ev.LogInfo("TRISTAN_CLIENTE_OVERLAY criado=True");
+        log.LogInfo("TRISTAN_CLIENTE_OVERLAY criado=True");
     }
 
     internal void WorldClosing(World closing)

@@ -45,8 +45,8 @@ internal static class TristanSignal
     /// </summary>
     internal static Entity Publish(World world, Entity unit, Entity user, float3 point, TristanNotice notice)
     {
-        float age = notice == TristanNotice.Guard ? GuardTime : MarkTime;
-        return Create(world, unit, point, quaternion.identity, LeapSequence, age, user);
+        float lifetime = notice == TristanNotice.Guard ? GuardTime : MarkTime;
+        return Create(world, unit, point, quaternion.identity, LeapSequence, lifetime, user);
     }
 
     internal static Entity Animate(World world, Entity unit, float3 point, quaternion direction,
@@ -70,7 +70,7 @@ internal static class TristanSignal
         Create(world, boss, point, quaternion.identity, LeapSequence, lifetime, Entity.Null, true);
 
     internal static Entity PublishJadeShotSound(World world, float3 muzzle) =>
-        Create(world, Entity.Null, muzzle, quaternion.identity, LeapSequence, .93f, Entity.Null, true);
+        Create(world, Entity.Null, muzzle, quaternion.identity, LeapSequence, JadeEncounter.ShotSoundMarkerTime, Entity.Null, true);
 
     internal static Entity PublishBelmontLane(World world, float3 point, float lifetime) =>
         Create(world, Entity.Null, point, quaternion.identity, LeapSequence, lifetime, Entity.Null, true);
@@ -81,7 +81,7 @@ internal static class TristanSignal
             secondary);
 
     internal static Entity PublishBelmontChain(World world, Entity boss, float3 origin, float3 endpoint) =>
-        Create(world, Entity.Null, endpoint, EncodeLineOrigin(origin, endpoint), LeapSequence, 8.45f, Entity.Null,
+        Create(world, Entity.Null, endpoint, EncodeLineOrigin(origin, endpoint), LeapSequence, BelmontEncounter.ChainMarker, Entity.Null,
             true, boss);
 
     internal static Entity PublishFinaleCircle(World world, float3 point, bool group) =>
