@@ -65,7 +65,7 @@ namespace WolfDashMechanic
             var prefabs = PrefabCollectionSystem.GetPrefabLookupMap(world);
             // Solo is fixed for the whole attempt from the player count at start.
             solo = players.Count == 1;
-            if (mapper is null || !prefabs.GuidToEntityMap.TryGetValue(new PrefabGUID(-602633418), out warningPrefab) ||
+            if (mapper is null || !prefabs.GuidToEntityMap.TryGetValue(new PrefabGUID(AngelWave.SpearPrefab), out warningPrefab) ||
                 !TryFindTrack(world, center, roomFacing, solo, inRoom, out direction, out length, out rune))
             {
                 // Setting finished keeps CanStart false until ResetAttempt.
@@ -206,10 +206,10 @@ namespace WolfDashMechanic
             var facing = math.rotate(roomFacing, new float3(0, 0, 1)).xz;
             var side = new float2(-facing.y, facing.x);
             var heights = TileLayerUtility.GetHeightLevel(center.y);
-            var mapData = TileCollisionHelper.CreateLinePolygon();
+            var polygon = TileCollisionHelper.CreateLinePolygon();
             try
             {
-                var map = TileCollisionHelper.CreateMapData(mapData, tiles);
+                var map = TileCollisionHelper.CreateMapData(polygon, tiles);
                 foreach (var candidate in new[] { facing, -facing })
                 {
                     var clear = 0f;
@@ -235,7 +235,7 @@ namespace WolfDashMechanic
                     direction = candidate; length = clear; rune = point;
                 }
             }
-            finally { mapData.Dispose(); }
+            finally { polygon.Dispose(); }
             return length > 0;
         }
 

@@ -75,7 +75,7 @@ internal sealed class AngelSeals(ManualLogSource log)
         }
         var manager = world.EntityManager;
         var map = PrefabCollectionSystem.GetPrefabLookupMap(world);
-        if (!map.GuidToEntityMap.TryGetValue(new PrefabGUID(-602633418), out warningPrefab)
+        if (!map.GuidToEntityMap.TryGetValue(new PrefabGUID(AngelWave.SpearPrefab), out warningPrefab)
             || !TryFindSites(world, rows, players.Count, sites, out var selectedSites))
         {
             log.LogWarning($"ANJO_SELOS_SEM_ESPACO jogadores={players.Count}");

@@ -22,7 +22,7 @@ namespace WolfDashMechanic;
 /// </summary>
 internal sealed class AngelSentence
 {
-    private readonly ManualLogSource ar;
+    private readonly ManualLogSource log;
     private const double Cooldown = 15d;
     private const float WarningTime = 2f;
     private const float ChannelTime = 7f;
@@ -50,7 +50,7 @@ internal sealed class AngelSentence
 
     public AngelSentence(ManualLogSource log)
     {
-        ar = log;
+        this.log = log;
     }
 
     internal bool IsActive => target != Entity.Null;
@@ -109,7 +109,7 @@ internal sealed class AngelSentence
                 nextCast = now + Cooldown;
                 return false;
             }
-            if (math.distancesq(origin.Value.xz, chosenCandidate.xz) <= 16f * 16f)
+            if (math.distancesq(origin.Value.xz, chosenCandidate.xz) <= MaxRange * MaxRange)
             {
                 StartWarning(world, boss, aggro.AggroTarget.GetEntityOnServer(), chosenCandidate, origin.Value, players, inRoom, now);
             }
@@ -176,7 +176,7 @@ internal sealed class AngelSentence
             }
             StatChangeUtility.KillEntity(manager, victim, boss, world.Time.ElapsedTime, StatChangeReason.Default, true);
             AngelSeals.TellPlayers(manager, players, "Sentença da Luz: o tempo acabou.");
-            ar.LogInfo($"ANJO_SENTENCA_EXECUCAO chefe={boss} alvo={victim}");
+            log.LogInfo($"ANJO_SENTENCA_EXECUCAO chefe={boss} alvo={victim}");
             // True only when every listed player is the victim, as in a solo wipe. An empty list
             // also gives true.
             return players.TrueForAll(player => player.Entity == victim);
@@ -193,7 +193,7 @@ internal sealed class AngelSentence
         {
             Cancel(manager);
             AngelSeals.TellPlayers(manager, players, "Sentença da Luz rompida. Jogador libertado.");
-            ar.LogInfo($"ANJO_SENTENCA_ROMPIDA chefe={boss} solo={solo}");
+            log.LogInfo($"ANJO_SENTENCA_ROMPIDA chefe={boss} solo={solo}");
             return false;
         }
         HoldTarget(manager);
@@ -225,7 +225,7 @@ internal sealed class AngelSentence
         }
         EntityManager manager = world.EntityManager;
         var lookup = PrefabCollectionSystem.GetPrefabLookupMap(world);
-        if (!lookup.GuidToEntityMap.TryGetValue(new PrefabGUID(-602633418), out Entity prefab))
+        if (!lookup.GuidToEntityMap.TryGetValue(new PrefabGUID(AngelWave.SpearPrefab), out Entity prefab))
         {
             return;
         }
@@ -237,14 +237,14 @@ internal sealed class AngelSentence
         {
             runeMarker = manager.Instantiate(prefab);
             AngelWave.PrepareWarning(manager, runeMarker, rune, quaternion.identity, 11);
-            warning = ShowLight(world, position, target, 2, 1.2f);
-            lockAt = now + 2;
+            warning = ShowLight(world, position, target, WarningTime, 1.2f);
+            lockAt = now + WarningTime;
             // The cooldown counts from the warning, not from the end of the sentence.
             nextCast = now + Cooldown;
             AngelSeals.TellPlayers(manager, players, solo
                 ? "Sentença da Luz! Pise na Runa de Ruptura ao lado do seu personagem durante o aviso de 2 segundos."
                 : "Sentença da Luz! Quando o raio prender o alvo, um aliado deve pisar na Runa de Ruptura.");
-            ar.LogInfo($"ANJO_SENTENCA_AVISO chefe={boss} alvo={target} solo={solo} runa={rune}");
+            log.LogInfo($"ANJO_SENTENCA_AVISO chefe={boss} alvo={target} solo={solo} runa={rune}");
         }
         catch
         {
@@ -276,7 +276,7 @@ internal sealed class AngelSentence
             ? quaternion.LookRotationSafe(flat, new float3(0, 1, 0))
             : manager.GetComponentData<Rotation>(boss).Value;
         // Range is checked again because the target may have left during the 2 s warning.
-        if (math.lengthsq(flat) > 16f * 16f)
+        if (math.lengthsq(flat) > MaxRange * MaxRange)
         {
             return false;
         }
@@ -306,7 +306,7 @@ internal sealed class AngelSentence
         warning = Entity.Null;
         HoldTarget(manager);
         ShowCount(world, players, lastCount);
-        ar.LogInfo($"ANJO_SENTENCA_CANALIZADA chefe={boss} alvo={target} runa_carregada={charged}");
+        log.LogInfo($"ANJO_SENTENCA_CANALIZADA chefe={boss} alvo={target} runa_carregada={charged}");
         return true;
     }
 
@@ -447,9 +447,9 @@ internal sealed class AngelSentence
         AngelSeals.TellPlayers(manager, players, $"Sentença da Luz · {count} s");
         try
         {
-            var prefabs = world.GetExistingSystemManaged<ServerScriptMapper>();
-            if (prefabs is null
-                || !manager.TryGetComponentData(prefabs.GetSingletonEntity<RootPrefabCollection>(), out RootPrefabCollection root)
+            var server = world.GetExistingSystemManaged<ServerScriptMapper>();
+            if (server is null
+                || !manager.TryGetComponentData(server.GetSingletonEntity<RootPrefabCollection>(), out RootPrefabCollection root)
                 || !root.PrefabLookupMap.GuidToEntityMap.TryGetValue(root.SCTCollectionPrefabGUID, out Entity collection)
                 || !manager.TryGetComponentData(collection, out SCTTypeCollection types))
             {
@@ -471,7 +471,7 @@ internal sealed class AngelSentence
         {
             if (!textErrorReported)
             {
-                ar.LogWarning($"Sentença da Luz, contador flutuante indisponível: {exception.Message}");
+                log.LogWarning($"Sentença da Luz, contador flutuante indisponível: {exception.Message}");
             }
             // A floating counter failure is logged once; the chat countdown above it still goes
             // out.

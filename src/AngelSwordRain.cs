@@ -48,7 +48,7 @@ internal sealed class AngelSwordRain(ManualLogSource log)
             {
                 var sword = swords[index];
                 // A sword can only hit if its warning became ready by the impact update.
-                if (!sword.Ready && AngelWave.IsWarningReady(manager, sword.Event, sword.Position, NativeWarningRadius))
+                if (!sword.Ready && AngelWave.IsWarningReady(manager, sword.Event, sword.Position, ImpactDelay))
                     swords[index] = (sword.Position, sword.Event, true);
             }
 
@@ -67,7 +67,7 @@ internal sealed class AngelSwordRain(ManualLogSource log)
         nextWaveAt = now + Interval;
         ClearWave(manager);
         var lookup = PrefabCollectionSystem.GetPrefabLookupMap(world);
-        if (!lookup.GuidToEntityMap.TryGetValue(new PrefabGUID(-602633418),
+        if (!lookup.GuidToEntityMap.TryGetValue(new PrefabGUID(AngelWave.SpearPrefab),
                 out var source) ||
             !manager.HasComponent<TargetAoE>(source) ||
             !manager.HasBuffer<TargetAOESequence>(source) ||
@@ -80,7 +80,7 @@ internal sealed class AngelSwordRain(ManualLogSource log)
             candidates.RemoveAt(index);
             var instance = manager.Instantiate(source);
             swords.Add((point, instance, false));
-            AngelWave.PrepareWarning(manager, instance, point, quaternion.identity, NativeWarningRadius);
+            AngelWave.PrepareWarning(manager, instance, point, quaternion.identity, ImpactDelay);
             // Drops sites whose horizontal distance to the pick is under 3.5 (squared 12.25), so
             // chosen swords never sit closer than that.
             candidates.RemoveAll(candidate => math.distancesq(candidate.xz, point.xz) < MinimumSpacing * MinimumSpacing);
@@ -107,7 +107,7 @@ internal sealed class AngelSwordRain(ManualLogSource log)
             maximum = math.max(maximum, point.xz);
         }
 
-        var playerHall = (minimum + maximum) * .5f;
+        var middle = (minimum + maximum) * .5f;
         var polygon = TileCollisionHelper.CreateLinePolygon();
         try
         {
@@ -117,7 +117,7 @@ internal sealed class AngelSwordRain(ManualLogSource log)
             {
                 // Needs 6.5 units (5 + the 1.5 warning radius; squared 42.25), so no warning
                 // circle reaches into the 5-unit zone.
-                if (math.distancesq(point.xz, playerHall) < (ProtectedCenterRadius + NativeWarningRadius) * (ProtectedCenterRadius + NativeWarningRadius) ||
+                if (math.distancesq(point.xz, middle) < (ProtectedCenterRadius + NativeWarningRadius) * (ProtectedCenterRadius + NativeWarningRadius) ||
                     math.distancesq(point.xz, center.xz) < (ProtectedCenterRadius + NativeWarningRadius) * (ProtectedCenterRadius + NativeWarningRadius)) continue;
                 // All four points 1.5 units away along x and z must still be in the room.
                 if (!inRoom(point + new float3(1.5f, 0, 0)) || !inRoom(point - new float3(1.5f, 0, 0)) ||
@@ -150,7 +150,7 @@ internal sealed class AngelSwordRain(ManualLogSource log)
                         StatChangeFlag.DontForceAiAggro);
             // Loses 8% of max health, e.g. 80 of 1000, and this can kill.
             StatChangeEvent.CreateStatChangeEvent(manager, (StatType)StatChangeEvent.DefaultStatType, player.Entity,
-                -DamageFraction * health.MaxHealth.Value, flags, (StatChangeReason)StatChangeReason.Max, boss);
+                -DamageFraction * health.MaxHealth.Value, flags, StatChangeReason.Max, boss);
             // One hit per player per wave, even if swords overlap.
             break;
         }

@@ -168,7 +168,7 @@ internal sealed class AngelWave
     internal bool Update(World world, Entity boss, double now)
     {
         EntityManager manager = world.EntityManager;
-        // Captured before Resolve runs, so the check at 180 can tell that a pending wipe was
+        // Captured before Resolve runs, so the check below can tell that a pending wipe was
         // resolved during this very tick.
         bool wipePending = seals.Wipe.IsPending;
         var wipeResolved = seals.Wipe.Resolve(world, boss, now);
@@ -202,7 +202,7 @@ internal sealed class AngelWave
         ReadPlayers(world, boss, now);
 
         // All participants have died or left. The attempt is reset unless the seals wipe is still
-        // pending; that path resets through 180 instead.
+        // pending; that path resets through the wipe check above instead.
         if (roomClosed && participants.Count == 0)
         {
             if (!seals.Wipe.IsPending) ResetAfterWipe(manager, boss);
@@ -293,11 +293,11 @@ internal sealed class AngelWave
             return true;
         }
         if (waveFinished && !seals.IsActive && !seals.Wipe.IsPending && now >= nextProbe &&
-            finalQueue.TryPeek(out var queuedFinalMechanics))
+            finalQueue.TryPeek(out var queuedFinalMechanic))
         {
             // A queued Judgment waits for the 7 s cooldown without consuming a probe or falling
             // through to the other mechanics.
-            if (queuedFinalMechanics.Mechanic == FinalMechanic.Judgment && now < nextJudgmentAt) return true;
+            if (queuedFinalMechanic.Mechanic == FinalMechanic.Judgment && now < nextJudgmentAt) return true;
             nextProbe = now + 1d;
             // A channeling sentence is stopped first, and the final mechanic starts no earlier
             // than the next probe.
@@ -316,10 +316,10 @@ internal sealed class AngelWave
                 // queued and is retried after the 1 s probe.
                 for (int checkedMechanic = 0; checkedMechanic < FinalMechanicCount; checkedMechanic++)
                 {
-                    var mechanic = (FinalMechanic)(((int)queuedFinalMechanics.Mechanic + checkedMechanic) % FinalMechanicCount);
+                    var mechanic = (FinalMechanic)(((int)queuedFinalMechanic.Mechanic + checkedMechanic) % FinalMechanicCount);
                     if (!StartFinalMechanic(world, boss, finalRows, finalRotation, now, mechanic)) continue;
                     finalQueue.Dequeue();
-                    log.LogInfo($"ANJO_FASE_FINAL chefe={boss} marco={queuedFinalMechanics.Threshold}% mecanica={mechanic} fila={finalQueue.Count}");
+                    log.LogInfo($"ANJO_FASE_FINAL chefe={boss} marco={queuedFinalMechanic.Threshold}% mecanica={mechanic} fila={finalQueue.Count}");
                     break;
                 }
             }
@@ -539,9 +539,9 @@ internal sealed class AngelWave
     {
         // A channeling sentence is stopped and the relay does not start in this call, so the
         // caller moves on or retries later.
-        bool reusableSentence = sentence.IsChanneling;
+        bool wasChanneling = sentence.IsChanneling;
         StopSentence(world.EntityManager);
-        if (reusableSentence || !TryFindCenter(world, rows, out var center) || !PauseAttacks(world, boss, center))
+        if (wasChanneling || !TryFindCenter(world, rows, out var center) || !PauseAttacks(world, boss, center))
             return false;
         try
         {
@@ -1120,13 +1120,13 @@ internal sealed class AngelWave
         using var entities = query.ToEntityArray(Allocator.Temp);
         foreach (var entity in entities)
         {
-            var play = manager.GetComponentData<PlayerCharacter>(entity);
+            var character = manager.GetComponentData<PlayerCharacter>(entity);
             var health = manager.GetComponentData<Health>(entity);
             float3 position = manager.GetComponentData<Translation>(entity).Value;
             if (health.IsDead || health.Value <= 0f) continue;
             // 80 unidades: perseguição extensa sobrevive, mas um jogador abandonado não prende isto.
-            if (!manager.Exists(play.UserEntity) ||
-                !manager.TryGetComponentData(play.UserEntity, out User account) || !account.IsConnected ||
+            if (!manager.Exists(character.UserEntity) ||
+                !manager.TryGetComponentData(character.UserEntity, out User account) || !account.IsConnected ||
                 math.distancesq(bossPosition.Value.xz, position.xz) > 80f * 80f) continue;
             if (InRoom(position)) players.Add((entity, position));
             else lastOutside[entity] = position;
@@ -1206,7 +1206,7 @@ internal sealed class AngelWave
     private bool TryFindExit(World world, float3 position, out float3 outside)
     {
         outside = default;
-        var tiles = ((MethodInfo?)floorAt?.DeclaringType?.GetMethod("All", BindingFlags.Public | BindingFlags.Static))
+        var tiles = floorAt?.DeclaringType?.GetMethod("All", BindingFlags.Public | BindingFlags.Static)
             ?.Invoke(null, [heart]) as System.Collections.IEnumerable;
         var getPosition = floorRoom?.DeclaringType?.GetProperty("Position");
         if (getPosition is null || tiles is null || !TryGetRoomTiles(world, out var tileWorld)) return false;
@@ -1283,8 +1283,7 @@ internal sealed class AngelWave
         }
         if (manager.HasBuffer<AggroBuffer>(boss))
         {
-            var aggroBuffer = manager.GetBuffer<AggroBuffer>(boss);
-            aggroBuffer.Clear();
+            manager.GetBuffer<AggroBuffer>(boss).Clear();
         }
         if (manager.TryGetComponentData(boss, out AggroConsumer aggro))
         {
@@ -1299,8 +1298,7 @@ internal sealed class AngelWave
         }
         if (manager.HasBuffer<PathBuffer>(boss))
         {
-            var path = manager.GetBuffer<PathBuffer>(boss);
-            path.Clear();
+            manager.GetBuffer<PathBuffer>(boss).Clear();
         }
         if (manager.HasComponent<Velocity>(boss)) manager.SetComponentData(boss, default(Velocity));
         // Encerra o buff de combate para o chefe sair do estado de luta.
