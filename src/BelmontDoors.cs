@@ -16,7 +16,7 @@ sealed class BelmontDoors
     MethodInfo release;
     MethodInfo save;
 
-    internal int Hold(Unity.Entities.EntityManager manager, Unity.Entities.Entity heart,
+    internal int Hold(EntityManager manager, Entity heart,
                       float height, Func<float3, bool> inArena)
     {
         var assembly = Array.Find(AppDomain.CurrentDomain.GetAssemblies(),
@@ -24,7 +24,7 @@ sealed class BelmontDoors
         service = assembly?.GetType("Uriel.Core")?.GetProperty("Events")?.GetValue(null);
         var serviceType = service?.GetType(); var group = serviceType is null ? null : AccessTools.Inner(serviceType, "Group");
         var doorType = serviceType is null ? null : AccessTools.Inner(serviceType, "HeldDoor");
-        var hold = group is null ? null : AccessTools.DeclaredMethod(serviceType, "Hold", new[] { typeof(int), typeof(Unity.Entities.Entity), group });
+        var hold = group is null ? null : AccessTools.DeclaredMethod(serviceType, "Hold", new[] { typeof(int), typeof(Entity), group });
         release = doorType is null ? null : AccessTools.DeclaredMethod(serviceType, "Release", new[] { doorType, typeof(bool) });
         save = serviceType?.GetMethod("SaveSync");
         var nameProp = group?.GetProperty("Name"); var doorProp = group?.GetProperty("Door");
@@ -58,9 +58,9 @@ sealed class BelmontDoors
                     var connection = manager.GetComponentData<CastleHeartConnection>(entity);
                     if (connection.CastleHeartEntity.GetEntityOnServer() != heart
                         || manager.GetComponentData<Interactable>(entity).Disabled || !IsEntrance(position, inArena)) continue;
-                    var group_ = Activator.CreateInstance(group, true);
-                    nameProp.SetValue(group_, "belmont-fase-90"); doorProp.SetValue(group_, new[] { position.x, position.y, position.z });
-                    var hook = hold.Invoke(service, new object[] { 107, heart, group_ });
+                    var doorGroup = Activator.CreateInstance(group, true);
+                    nameProp.SetValue(doorGroup, "belmont-fase-90"); doorProp.SetValue(doorGroup, new[] { position.x, position.y, position.z });
+                    var hook = hold.Invoke(service, new object[] { BelmontEncounter.Territory, heart, doorGroup });
                     // A null handle is never tracked, so that door is never released here.
                     if (hook != null) held.Add(hook);
                 }

@@ -120,7 +120,7 @@ internal sealed class BelmontEncounter
             // Each block gives two points, 1.25 and 3.75 across the split axis. With an odd block
             // count the split crosses the middle block: for blocks 0..2, splitAt is 7.5, so that
             // block's points 6.25 and 8.75 fall in different halves.
-            float across = (lane + .5f) * 2.5f;
+            float across = (lane + .5f) * LaneWidthUnit;
             float3 point = new(floor.x * TileSize + (splitX ? across : 2.5f), home.y, floor.y * TileSize + (splitX ? 2.5f : across));
             lanes[LaneAt(point)].Add(point);
         }
@@ -189,15 +189,15 @@ internal sealed class BelmontEncounter
     }
     void Warn(World world)
     {
-        float3 left = default;
-        foreach (float3 lane in lanes[side]) left += lane;
+        float3 average = default;
+        foreach (float3 lane in lanes[side]) average += lane;
         // max(1, ...) avoids a division by zero when a half has no points. In that case laneAim
         // keeps its previous value.
-        left /= math.max(1, lanes[side].Count);
+        average /= math.max(1, lanes[side].Count);
         float best = float.PositiveInfinity;
         foreach (float3 lane in lanes[side])
         {
-            float deviation = math.distancesq(left, lane);
+            float deviation = math.distancesq(average, lane);
             // The aim is the lane point nearest the half's average position, so the whip always
             // points at a real floor point.
             if (deviation < best) { best = deviation; laneAim = lane; }
@@ -417,7 +417,7 @@ internal sealed class BelmontEncounter
                 else { phaseAt = now + EmptyGrace; TellPlayers(world.EntityManager, "Belmont ficou exposto por 3 segundos."); }
                 return;
             }
-            FireTiles(world, waveTiles, waveRows[rowIndex]); ResolveWaveRow(world, boss); phaseAt = now + .38;
+            FireTiles(world, waveTiles, waveRows[rowIndex]); ResolveWaveRow(world, boss); phaseAt = now + WaveRowInterval;
         }
     }
     void WarnCross(World world, Entity boss, double now)
@@ -489,7 +489,7 @@ internal sealed class BelmontEncounter
         foreach (int2 cell in cells)
         {
             if (row.HasValue && WaveDepth(cell) != row.Value) continue;
-            effects.Add(TristanSignal.Animate(world, Entity.Null, TileCenter(cell), quaternion.identity, GroundFireSequence, .55f));
+            effects.Add(TristanSignal.Animate(world, Entity.Null, TileCenter(cell), quaternion.identity, GroundFireSequence, EffectLifetime));
         }
     }
     bool StartChain(World world, Entity boss, double now)
@@ -508,19 +508,19 @@ internal sealed class BelmontEncounter
             if (!cell.Equals(Block(victim.position)) && math.distancesq(point.xz, victim.position.xz) >= 1.5f * 1.5f) escapes.Add(point);
         }
         escapes.Sort((left, right) => math.distancesq(left.xz, victim.position.xz).CompareTo(math.distancesq(right.xz, victim.position.xz)));
-        float3? safest = null;
+        float3? nearest = null;
         foreach (float3 escape in escapes)
         {
             if (math.distancesq(escape.xz, victim.position.xz) > 11f * 11f) continue;
             if (!BelmontRoute.TryFind(world, victim.position, escape, InArena, route)) continue;
-            safest ??= escape;
+            nearest ??= escape;
             // Up to two escapes are kept where the route from the boss needs more than one point.
             // Failing that, the nearest reachable escape is used.
             if (HasCover(world, origin, escape)) chainEscapes.Add(escape);
             if (chainEscapes.Count == 2) break;
         }
         // chainEscapes is empty on entry because every earlier phase ended through Finish.
-        if (chainEscapes.Count == 0 && safest.HasValue) chainEscapes.Add(safest.Value);
+        if (chainEscapes.Count == 0 && nearest.HasValue) chainEscapes.Add(nearest.Value);
         if (chainEscapes.Count == 0) return false;
         chainTarget = victim.player;
         chainLine = TristanSignal.PublishBelmontChain(world, boss, origin, victim.position); warnings.Add(chainLine);
@@ -569,9 +569,9 @@ internal sealed class BelmontEncounter
         float2 line = target.xz - origin.xz;
         // The position is projected onto the chain as a fraction of its length. The .01 floor
         // avoids a division by zero when the target stands on the boss.
-        float distance = math.dot(point.xz - origin.xz, line) / math.max(.01f, math.lengthsq(line));
+        float fraction = math.dot(point.xz - origin.xz, line) / math.max(.01f, math.lengthsq(line));
         // Only the middle 80% of the chain counts, within 0.8 units of the line.
-        return distance > .1f && distance < .9f && math.distancesq(point.xz, origin.xz + line * distance) <= .64f;
+        return fraction > .1f && fraction < .9f && math.distancesq(point.xz, origin.xz + line * fraction) <= .64f;
     }
     void ReadWalkableTiles(World world)
     {

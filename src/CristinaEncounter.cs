@@ -728,7 +728,7 @@ namespace WolfDashMechanic
         {
             for (int i = 0; i < sites.Count; i++)
             {
-                if (math.distancesq(player.xz, sites[i].xz) <= 1.35f * 1.35f)
+                if (math.distancesq(player.xz, sites[i].xz) <= BellRadius * BellRadius)
                 {
                     return i;
                 }
@@ -794,7 +794,7 @@ namespace WolfDashMechanic
         {
             // allFloors is invoked statically with the heart. Each item must expose a room Entity
             // and a float3 position through the given properties, or it is skipped.
-            System.Collections.IEnumerable floors = allFloors.Invoke(null, new object[] { heart }) as System.Collections.IEnumerable;
+            IEnumerable floors = allFloors.Invoke(null, new object[] { heart }) as IEnumerable;
             if (floors == null
             )
             {

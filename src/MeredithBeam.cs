@@ -93,7 +93,7 @@ internal sealed class MeredithBeam
             impactAt = 0d;
             // Matches Duration. LifeTime also ends the eyes, so whichever comes first removes
             // them.
-            eyeEndsAt = now + 8d;
+            eyeEndsAt = now + Duration;
             for (var beam = 0; beam < markedCount; beam++)
             {
                 var impact = impacts[beam];

@@ -298,7 +298,7 @@ internal sealed class PaladinBeam(ManualLogSource log)
     private static bool AlivePlayer(EntityManager manager, Entity entity)
         => Alive(manager, entity) && manager.TryGetComponentData(entity, out PlayerCharacter player) &&
            manager.Exists(player.UserEntity) &&
-           manager.TryGetComponentData(player.UserEntity, out ProjectM.Network.User user) &&
+           manager.TryGetComponentData(player.UserEntity, out User user) &&
            user.IsConnected;
 
     private static bool InRoom(EntityManager manager, Member member, Entity entity)
