@@ -95,21 +95,21 @@ internal sealed class DungeonAutoStart
     // Checks at most once per second on the server world; a new world clears the schedule.
     internal static void Observe(World world)
     {
-        DungeonAutoStart service = current;
-        if (service == null || !world.IsCreated || world.Name != "Server") return;
+        DungeonAutoStart autoStart = current;
+        if (autoStart == null || !world.IsCreated || world.Name != "Server") return;
         long now = Stopwatch.GetTimestamp();
         // A changed sequence number means a different server world, so due times from the old
         // world no longer apply.
-        if (service.worldSequence != world.SequenceNumber)
+        if (autoStart.worldSequence != world.SequenceNumber)
         {
-            service.worldSequence = world.SequenceNumber;
-            service.due.Clear();
-            service.nextCheck = now;
+            autoStart.worldSequence = world.SequenceNumber;
+            autoStart.due.Clear();
+            autoStart.nextCheck = now;
         }
-        if (now < service.nextCheck) return;
+        if (now < autoStart.nextCheck) return;
         // Frequency is ticks per second, so the next check is one second later.
-        service.nextCheck = now + Stopwatch.Frequency;
-        service.Tick(world, now);
+        autoStart.nextCheck = now + Stopwatch.Frequency;
+        autoStart.Tick(world, now);
     }
 
     private void Tick(World world, long now)
@@ -163,14 +163,14 @@ internal sealed class DungeonAutoStart
         object __instance, Entity __0, bool __1, ref float3 __2, ref Entity __3, ref int __4,
         ref string __5, ref bool __result)
     {
-        DungeonAutoStart service = current;
+        DungeonAutoStart autoStart = current;
         // Only the call made from Tick is intercepted: same service instance, null caller, flag
         // true, heart set. Anything else runs the original.
-        if (service == null || !ReferenceEquals(service.startingService, __instance) ||
-            __0 != Entity.Null || !__1 || service.startingHeart == Entity.Null) return true;
+        if (autoStart == null || !ReferenceEquals(autoStart.startingService, __instance) ||
+            __0 != Entity.Null || !__1 || autoStart.startingHeart == Entity.Null) return true;
         __2 = new float3();
-        __3 = service.startingHeart;
-        __4 = service.startingPlot;
+        __3 = autoStart.startingHeart;
+        __4 = autoStart.startingPlot;
         __5 = null;
         __result = true;
         return false;

@@ -35,12 +35,12 @@ internal sealed class DungeonPhaseProtection
         // Prefabs not listed here are never registered and get no protection.
         int[] thresholds = prefab switch
         {
-            -1968372384 or -1449631170 => TristanAndJade,
-            -1905691330 => Wolf,
-            -99012450 => Cristina,
-            -1737346940 => Angel,
-            850622034 => Meredith,
-            336560131 => Belmont,
+            JadeEncounter.BossPrefab or TristanEncounter.BossPrefab => TristanAndJade,
+            DashCatalog.Wolf => Wolf,
+            CristinaEncounter.BossPrefab => Cristina,
+            AngelWave.BossPrefab => Angel,
+            MeredithBeam.BossPrefab => Meredith,
+            BelmontEncounter.BossPrefab => Belmont,
             _ => null
         };
         // TryAdd keeps the existing progress when a boss is registered again.

@@ -465,8 +465,8 @@ internal sealed class DungeonRewardChests
 
                 if (amount > 0)
                 {
-                    string item = isMeredith ? "ADG_SELOS_BAU" : location == AngelChest ? "ANJO_SELOS_BAU" : "BELMONT_SELOS_BAU";
-                    logger.LogInfo($"{item} plot={location.Territory} item={guid.GuidHash} quantidade={amount}");
+                    string logCode = isMeredith ? "ADG_SELOS_BAU" : location == AngelChest ? "ANJO_SELOS_BAU" : "BELMONT_SELOS_BAU";
+                    logger.LogInfo($"{logCode} plot={location.Territory} item={guid.GuidHash} quantidade={amount}");
                 }
             }
 

@@ -157,7 +157,6 @@ namespace WolfDashMechanic
                     FieldInfo castleEventFile = castleEvents?.PropertyType.GetField("_file", BindingFlags.Instance | BindingFlags.NonPublic);
                     BindingFlags nestedMarkerFlags = BindingFlags.Public | BindingFlags.NonPublic;
                     FieldInfo contain = order.GetField("Contain");
-                    MethodInfo floorAt = floorIndex?.GetMethod("TryFloorAt");
                     // Group tags take the form "ev{territory}:{name}", e.g. a paladin territory of
                     // 12 gives "ev12:guarda_real". The paladin set is a subset of the holy set.
                     return new DungeonWolfScope(log, groups, spawn, serverWorld, prefab, tag, boss, plotIndex, order.GetField("FactionFrom"), ["ev" + paladinTerritory + ":patrulha_sagrada", "ev" + paladinTerritory + ":guardioes_do_castelo", "ev" + paladinTerritory + ":ordem_religiosa", "ev" + paladinTerritory + ":inquisidores", "ev" + paladinTerritory + ":cruzados_sagrados", "ev" + paladinTerritory + ":conselho_da_luz", "ev" + paladinTerritory + ":guarda_real"], ["ev" + paladinTerritory + ":cruzados_sagrados", "ev" + paladinTerritory + ":conselho_da_luz", "ev" + paladinTerritory + ":guarda_real"], "ev" + paladinTerritory + ":anjo_divino", tristanTerritory, dungeonBossHealth, dungeonBossLevel, npcHealthMultiplier)
@@ -165,7 +164,7 @@ namespace WolfDashMechanic
                         heart = order.GetField("Heart"),
                         containment = contain,
                         containedRoom = contain?.FieldType.GetProperty("Room"),
-                        floorAt = floorAt,
+                        floorAt = floorIndex?.GetMethod("TryFloorAt"),
                         spawnPosition = order.GetField("Spot"),
                         containmentBreach = AccessTools.DeclaredMethod(service, "Breach"),
                         trackedUnit = service?.GetNestedType("Tracked", BindingFlags.NonPublic)?.GetField("Unit"),
@@ -563,10 +562,10 @@ namespace WolfDashMechanic
                     // `territory` is then filled by TryGetDungeonTerritory.
                     if (!dungeonDeaths.TryGetValue(previous, out int territory)
                         && !(manager.HasComponent<PlayerCharacter>(previous)
-                            && manager.TryGetComponentData(previous, out Health ruinedHealth)
-                            && ruinedHealth.IsDead
-                            && manager.TryGetComponentData(previous, out Translation ruinedOrigin)
-                            && TryGetDungeonTerritory(ruinedOrigin.Value, out territory)))
+                            && manager.TryGetComponentData(previous, out Health previousHealth)
+                            && previousHealth.IsDead
+                            && manager.TryGetComponentData(previous, out Translation previousOrigin)
+                            && TryGetDungeonTerritory(previousOrigin.Value, out territory)))
                     {
                         continue;
                     }
@@ -575,7 +574,7 @@ namespace WolfDashMechanic
                         continue;
                     }
                     if (request.User != Entity.Null
-                        && (!dungeonSpawnChecks.TryGetValue(request.User, out var check) || check.Item1 != previous))
+                        && (!dungeonSpawnChecks.TryGetValue(request.User, out var check) || check.Character != previous))
                     {
                         // The 60 second window is measured in world elapsed time. It is only reset
                         // when this user's previous character changes, so repeated spawn ticks for
@@ -626,17 +625,17 @@ namespace WolfDashMechanic
             {
                 // The new character must belong to this user, must differ from the previous one
                 // and must be alive before its position is checked.
-                foreach ((Entity player, (Entity previous, int territory, double expiresAt)) in dungeonSpawnChecks)
+                foreach ((Entity userEntity, (Entity previous, int territory, double expiresAt)) in dungeonSpawnChecks)
                 {
                     if (world.Time.ElapsedTime > expiresAt
-                        || !manager.TryGetComponentData(player, out User user))
+                        || !manager.TryGetComponentData(userEntity, out User user))
                     {
-                        resolvedSpawnChecks.Add(player);
+                        resolvedSpawnChecks.Add(userEntity);
                         continue;
                     }
                     Entity spawned = user.LocalCharacter.GetEntityOnServer();
                     if (spawned == previous || !manager.TryGetComponentData(spawned, out PlayerCharacter character)
-                        || character.UserEntity != player || !manager.TryGetComponentData(spawned, out Health health)
+                        || character.UserEntity != userEntity || !manager.TryGetComponentData(spawned, out Health health)
                         || health.IsDead)
                     {
                         continue;
@@ -673,7 +672,7 @@ namespace WolfDashMechanic
                     // The check is resolved whether the character was moved or was already within
                     // 3 units. It is not resolved while the new character is missing, dead or
                     // still the previous one; those cases wait until the 60 second expiry.
-                    resolvedSpawnChecks.Add(player);
+                    resolvedSpawnChecks.Add(userEntity);
                 }
             }
             catch (Exception ex)
@@ -682,9 +681,9 @@ namespace WolfDashMechanic
             }
             finally
             {
-                foreach (Entity player in resolvedSpawnChecks)
+                foreach (Entity userEntity in resolvedSpawnChecks)
                 {
-                    dungeonSpawnChecks.Remove(player);
+                    dungeonSpawnChecks.Remove(userEntity);
                 }
                 resolvedSpawnChecks.Clear();
             }
@@ -824,14 +823,14 @@ namespace WolfDashMechanic
             // The plot value from the route lookup goes in first, then the position to test. Slot
             // 2 receives the floor, which is read through floorRoom.
             object[] roomArgs = [routeArgs[1], position, null];
-            if (floorAt?.Invoke(null, roomArgs) is true && floorRoom?.GetValue(roomArgs[2]) is Entity room0
-                && room0 != Entity.Null)
+            if (floorAt?.Invoke(null, roomArgs) is true && floorRoom?.GetValue(roomArgs[2]) is Entity positionRoom
+                && positionRoom != Entity.Null)
             {
                 return;
             }
             roomArgs[1] = JadeEncounter.RoomAnchor;
-            if (floorAt?.Invoke(null, roomArgs) is true && floorRoom?.GetValue(roomArgs[2]) is Entity room1
-                && room1 != Entity.Null)
+            if (floorAt?.Invoke(null, roomArgs) is true && floorRoom?.GetValue(roomArgs[2]) is Entity anchorRoom
+                && anchorRoom != Entity.Null)
             {
                 position = JadeEncounter.RoomAnchor;
             }
@@ -942,8 +941,8 @@ namespace WolfDashMechanic
                     && TryRoom(order, out var belmontCastle, out var belmontRoom)
                     && spawnPosition?.GetValue(order) is float3 belmontOrigin
                     && Math.Abs(belmontOrigin.y - 20f) <= 1.5f
-                    && ((System.Reflection.MemberInfo)floorAt).DeclaringType?.GetMethod("All") is MethodInfo belmontFloors
-                    && ((System.Reflection.MemberInfo)floorRoom).DeclaringType?.GetProperty("Position") is PropertyInfo belmontPosition)
+                    && floorAt.DeclaringType?.GetMethod("All") is MethodInfo belmontFloors
+                    && floorRoom.DeclaringType?.GetProperty("Position") is PropertyInfo belmontPosition)
                 {
                     diagnostics?.RegisterBelmont(world, unit, new BelmontEncounter(log, belmontCastle, belmontRoom, belmontFloors, floorRoom, belmontPosition, belmontOrigin));
                 }
@@ -951,8 +950,8 @@ namespace WolfDashMechanic
                     && group == "ev86:cristina"
                     && TryRoom(order, out var cristinaCastle, out var cristinaRoom)
                     && spawnPosition?.GetValue(order) is float3 cristinaOrigin
-                    && ((System.Reflection.MemberInfo)floorAt).DeclaringType?.GetMethod("All") is MethodInfo cristinaFloors
-                    && ((System.Reflection.MemberInfo)floorRoom).DeclaringType?.GetProperty("Position") is PropertyInfo cristinaPosition)
+                    && floorAt.DeclaringType?.GetMethod("All") is MethodInfo cristinaFloors
+                    && floorRoom.DeclaringType?.GetProperty("Position") is PropertyInfo cristinaPosition)
                 {
                     diagnostics?.RegisterCristina(world, unit, new CristinaEncounter(log, cristinaCastle, cristinaRoom, cristinaFloors, floorRoom, cristinaPosition, cristinaOrigin));
                 }
