@@ -148,7 +148,7 @@ internal sealed class PlayerCooldown(
 
     private void ResolveCatalog(World world)
     {
-        PrefabLookupMap prefabs = ProjectM.PrefabCollectionSystem.GetPrefabLookupMap(world);
+        PrefabLookupMap prefabs = PrefabCollectionSystem.GetPrefabLookupMap(world);
         PrefabGUID defensiveGuid = default;
         foreach (string name in DefensiveGroups)
         {
@@ -242,7 +242,7 @@ internal sealed class PlayerCooldown(
     private static void UpdateDeathKnights(EntityManager manager)
     {
         EntityQuery query = manager.CreateEntityQuery(
-            ComponentType.ReadOnly<Minion>(), ComponentType.ReadOnly<Stunlock.Core.PrefabGUID>(),
+            ComponentType.ReadOnly<Minion>(), ComponentType.ReadOnly<PrefabGUID>(),
             ComponentType.ReadOnly<EntityOwner>(), ComponentType.ReadWrite<LifeTime>());
         Health owningHealth = default;
         Health health = default;
@@ -258,7 +258,7 @@ internal sealed class PlayerCooldown(
             {
                 foreach (Entity minion in minions)
                 {
-                    if (manager.GetComponentData<Stunlock.Core.PrefabGUID>(minion) != DeathKnightMinion)
+                    if (manager.GetComponentData<PrefabGUID>(minion) != DeathKnightMinion)
                     {
                         continue;
                     }
@@ -372,11 +372,10 @@ internal sealed class PlayerCooldown(
         foreach (var rate in previousRates)
         {
             Entity character = rate.Key;
-            float value = rate.Value;
             if (manager.TryGetComponentData(character, ref bar) &&
                 bar.CooldownRecoveryRate.Value == RecoveryRate)
             {
-                bar.CooldownRecoveryRate._Value = value;
+                bar.CooldownRecoveryRate._Value = rate.Value;
                 manager.SetComponentData(character, bar);
             }
         }

@@ -37,7 +37,7 @@ internal sealed class WeaponEnchantments
     {
         this.path = path; this.refresh = refresh; statConstructor = stat; logger = log; ranks = new();
     }
-    internal static void Patch(HarmonyLib.Harmony harmony, ManualLogSource log)
+    internal static void Patch(Harmony harmony, ManualLogSource log)
     {
         Assembly assembly = Array.Find(AppDomain.CurrentDomain.GetAssemblies(), a => a.GetName().Name == "HexesAndSanguineSteel");
         Type service = assembly?.GetType("HexesAndSanguineSteel.CustomWeaponRuntimeOverrideService");
@@ -142,11 +142,11 @@ internal sealed class WeaponEnchantments
         if (status) return $"Arma +{current}. Bônus total: +{current * PowerPerRank} em cada poder. Próximo nível: {cost} {materialName}.";
         // Players who are dead or casting are refused before any items are touched.
         if (!manager.TryGetComponentData(player, out Health health) || health.IsDead || health.Value <= 0 || !manager.TryGetComponentData(player, out AbilityBar_Shared bar) || bar.IsCasting()) return "Termine a ação antes de encantar a arma.";
-        Il2CppSystem.Nullable_Unboxed<int> modifier = default;
-        var fragment = new PrefabGUID(PrefabGUID.CalculateGuidHash(material));
+        Il2CppSystem.Nullable_Unboxed<int> slot = default;
+        var seal = new PrefabGUID(PrefabGUID.CalculateGuidHash(material));
         // The mapper is fetched here because the refund path needs it after the seals are removed.
-        if (!prefabs.GuidToEntityMap.TryGetValue(fragment, out _) || !InventoryUtilities.TryGetInventoryEntity(manager, player, out Entity inventory) || world.GetExistingSystemManaged<ServerScriptMapper>() is not { } mapper) return $"O inventário ou o material da melhoria está indisponível ({materialName}).";
-        if (InventoryUtilities.GetItemAmount(manager, inventory, fragment, modifier) < cost) return $"Você precisa de {cost} {materialName} para chegar a +{current + 1}.";
+        if (!prefabs.GuidToEntityMap.TryGetValue(seal, out _) || !InventoryUtilities.TryGetInventoryEntity(manager, player, out Entity inventory) || world.GetExistingSystemManaged<ServerScriptMapper>() is not { } mapper) return $"O inventário ou o material da melhoria está indisponível ({materialName}).";
+        if (InventoryUtilities.GetItemAmount(manager, inventory, seal, slot) < cost) return $"Você precisa de {cost} {materialName} para chegar a +{current + 1}.";
         if (instance == 0)
         {
             // Zero is reserved for "no id", and an id already paired with this prefab would merge
@@ -155,7 +155,7 @@ internal sealed class WeaponEnchantments
             if (manager.HasComponent<SequenceGUID>(weapon)) manager.SetComponentData(weapon, new SequenceGUID(instance));
             else manager.AddComponentData(weapon, new SequenceGUID(instance));
         }
-        if (!InventoryUtilitiesServer.TryRemoveItem(manager, inventory, fragment, cost)) return "O jogo não conseguiu retirar os Selos do inventário.";
+        if (!InventoryUtilitiesServer.TryRemoveItem(manager, inventory, seal, cost)) return "O jogo não conseguiu retirar os Selos do inventário.";
         var key = (instance, prefab.GuidHash);
         ranks[key] = current + 1;
         try { Save(); }
@@ -165,7 +165,7 @@ internal sealed class WeaponEnchantments
             // seals are then given back.
             if (current == 0) ranks.Remove(key); else ranks[key] = current;
             ServerGameManager server = mapper.GetServerGameManager();
-            server.TryAddInventoryItem(inventory, fragment, cost);
+            server.TryAddInventoryItem(inventory, seal, cost);
             logger.LogWarning($"ENCANTAMENTO: falha ao salvar {instance} ({ex.Message}).");
             return "Não foi possível salvar o encantamento. Confira os Selos devolvidos no inventário.";
         }
@@ -209,7 +209,7 @@ internal sealed class WeaponEnchantments
                 foreach (var rank in ranks)
                 {
                     (int, int) key = rank.Key;
-                    writer.WriteLine(System.FormattableString.Invariant($"{key.Item1} {key.Item2} {rank.Value}"));
+                    writer.WriteLine(FormattableString.Invariant($"{key.Item1} {key.Item2} {rank.Value}"));
                 }
             File.Move(temporary, path, true);
         }

@@ -30,10 +30,10 @@ internal static class WeaponSlots
         if (!manager.TryGetComponentData(player, out Equipment equipment)) return false;
         EquipmentSlot slot = equipment.WeaponSlot;
         item = server ? slot.SlotEntity.GetEntityOnServer() : slot.SlotEntity.GetSyncedEntityOrNull();
-        bool modern = item != Entity.Null && manager.TryGetComponentData(item, out prefab) &&
+        bool isWeapon = item != Entity.Null && manager.TryGetComponentData(item, out prefab) &&
             map.GuidToEntityMap.TryGetValue(prefab, out Entity template) && manager.TryGetComponentData(template, out data) &&
             data.EquipmentType == EquipmentType.Weapon;
-        return modern &&
+        return isWeapon &&
             data.WeaponType is not (WeaponType.None or WeaponType.Fists);
     }
     internal static PrefabGUID ReadSlot(EntityManager manager, Entity player, int index, bool server, out Entity slotEntity)

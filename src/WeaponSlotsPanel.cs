@@ -27,7 +27,7 @@ public sealed class WeaponSlotsPanel : MonoBehaviour
     private readonly List<Skill> spells = new();
     private readonly List<Skill> weaponSkills = new();
     private readonly HashSet<PrefabGUID> available = new();
-    private readonly Skill?[] slots = new Skill?[3];
+    private readonly Skill?[] slots = new Skill?[WeaponSlots.Count];
     /// <summary>
     /// The label cache lives as long as the panel and is never cleared.
     /// </summary>
@@ -361,25 +361,25 @@ public sealed class WeaponSlotsPanel : MonoBehaviour
         // The pool grows by one image when every existing one is in use.
         if (visibleImages == images.Count)
         {
-            var value = new GameObject("SkillIcon");
-            value.transform.SetParent(iconCanvas.transform, false);
-            var created = value.AddComponent<Image>();
+            var iconObject = new GameObject("SkillIcon");
+            iconObject.transform.SetParent(iconCanvas.transform, false);
+            var created = iconObject.AddComponent<Image>();
             created.raycastTarget = false;
             created.preserveAspect = true;
             var rectTransform = created.rectTransform;
             // Anchored to the top-left corner. GUI y grows downward, so it is negated for
             // anchoredPosition. With the default centre pivot, x 21 places the 32 px icon between
             // 5 and 37, before the text at 41.
-            rectTransform.anchorMax = new UnityEngine.Vector2(0, 1);
-            rectTransform.anchorMin = new UnityEngine.Vector2(0, 1);
-            rectTransform.sizeDelta = new UnityEngine.Vector2(32, 32);
+            rectTransform.anchorMax = new Vector2(0, 1);
+            rectTransform.anchorMin = new Vector2(0, 1);
+            rectTransform.sizeDelta = new Vector2(32, 32);
             images.Add(created);
         }
         var image = images[visibleImages++];
         try
         {
             image.sprite = sprite;
-            image.rectTransform.anchoredPosition = new UnityEngine.Vector2(x, -y);
+            image.rectTransform.anchoredPosition = new Vector2(x, -y);
             image.enabled = true;
         }
         catch (Il2CppInterop.Runtime.ObjectCollectedException)
